@@ -1,0 +1,6 @@
+namespace Brarovo.Front.Api.WebKDS.Services
+{
+    public partial class FrontEventService
+    {
+    }
+}
