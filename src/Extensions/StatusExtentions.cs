@@ -68,7 +68,7 @@ namespace Brarovo.Front.Api.WebKDS.Extensions
         /// QUEUED and READY_FOR_COOKING both become Idle, so the distinction does not survive into
         /// the processing status.
         /// </summary>
-        public static KitchenOrderItemProcessingStatus MapToProcessingStatus(WebKitchenStatus status)
+        public static KitchenOrderItemProcessingStatus MapToProcessingStatus(this WebKitchenStatus status)
         {
             switch (status)
             {
@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.WebKDS.Extensions
         /// Restores that distinction from hasEstimatedCookingBeginTime: Idle with true gives 1
         /// (READY_FOR_COOKING), Idle with false gives 0 (QUEUED).
         /// </summary>
-        public static int MapToWebKitchenStatusInt(KitchenOrderItemProcessingStatus status, bool hasEstimatedCookingBeginTime = false)
+        public static int MapToWebKitchenStatusInt(this KitchenOrderItemProcessingStatus status, bool hasEstimatedCookingBeginTime = false)
         {
             switch (status)
             {
@@ -123,7 +123,7 @@ namespace Brarovo.Front.Api.WebKDS.Extensions
         /// Must stay in step with MapToWebKitchenStatusInt; the two return the same member, one as
         /// a number and one as an enum.
         /// </summary>
-        public static WebKitchenStatus MapToWebKitchenStatus(KitchenOrderItemProcessingStatus status, bool hasEstimatedCookingBeginTime = false)
+        public static WebKitchenStatus MapToWebKitchenStatus(this KitchenOrderItemProcessingStatus status, bool hasEstimatedCookingBeginTime = false)
         {
             switch (status)
             {
@@ -154,7 +154,7 @@ namespace Brarovo.Front.Api.WebKDS.Extensions
         /// <param name="packedStatusOnCookingEnabled">Whether the restaurant processes packed status on cooking</param>
         /// <returns>Corresponding processing status for Front API, or Idle for unmapped statuses</returns>
         public static KitchenOrderItemProcessingStatus MapKdsItemStatusToProcessingStatus(
-            KDSItemKitchenStatus kdsItemStatus,
+            this KDSItemKitchenStatus kdsItemStatus,
             bool packedStatusOnCookingEnabled)
         {
             // Waiting, ReadyToCook, Cancelled, Unknown and unmapped values all become Idle, so a

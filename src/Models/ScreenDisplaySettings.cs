@@ -96,6 +96,9 @@ namespace Brarovo.Front.Api.WebKDS.Models {
 						case "keyboardNavigationEnabled":
 							result.KeyboardNavigationEnabled = p.Value is bool keyboardNavigation ? keyboardNavigation : bool.TryParse(p.Value.ToString(), out var parsedKeyboardNavigation) && parsedKeyboardNavigation;
 							break;
+						case "viewMode":
+							result.ViewMode = ParseViewMode(p.Value);
+							break;
 						case "multiWorkshopOverride":
 							result.MultiWorkshopOverride = p.Value is bool multiWorkshopOverride ? multiWorkshopOverride : bool.TryParse(p.Value.ToString(), out var parsedMultiWorkshopOverride) && parsedMultiWorkshopOverride;
 							break;

@@ -8,7 +8,6 @@ using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.WebKDS.Models;
 using Brarovo.Front.Api.WebKDS.Models.Balancing;
-using Brarovo.Front.Api.WebKDS.Models.MultiWorkshop;
 
 namespace Brarovo.Front.Api.WebKDS.Storage
 {
@@ -578,7 +577,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
                     {
                         OrderId = record.OrderId.ToString(),
                         record.ScreenCode,
-                        BumpedAt = record.DateTime.ToString("O")
+                        BumpedAt = record.DateTime.ToUniversalTime().ToString("O")
                     });
                 }
             }
@@ -608,7 +607,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
                         {
                             OrderId = record.OrderId.ToString(),
                             record.ScreenCode,
-                            BumpedAt = record.DateTime.ToString("O")
+                            BumpedAt = record.DateTime.ToUniversalTime().ToString("O")
                         }, transaction);
                     }
                     transaction.Commit();
@@ -690,7 +689,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
                         OrderId = record.OrderId.ToString(),
                         ItemId = record.ItemId.ToString(),
                         record.ScreenCode,
-                        BumpedAt = record.DateTime.ToString("O")
+                        BumpedAt = record.DateTime.ToUniversalTime().ToString("O")
                     });
                 }
             }
@@ -720,7 +719,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
                             OrderId = record.OrderId.ToString(),
                             ItemId = record.ItemId.ToString(),
                             record.ScreenCode,
-                            BumpedAt = record.DateTime.ToString("O")
+                            BumpedAt = record.DateTime.ToUniversalTime().ToString("O")
                         }, transaction);
                     }
                     transaction.Commit();
