@@ -81,6 +81,23 @@ namespace Brarovo.Front.Api.WebKDS.Models {
 		[JsonIgnore]
 		public IKitchenOrderModifierItem SourceModifierItem { get; set; }
 
+		/// <summary>
+		/// The host status of the modifier when this row was built; Idle without kitchen data.
+		/// </summary>
+		[JsonIgnore]
+		public KitchenOrderItemProcessingStatus ProcessingStatus => SourceModifierItem?.ProcessingStatus ?? KitchenOrderItemProcessingStatus.Idle;
+
+		/// <summary>
+		/// A deleted modifier is cancelled before cooking while it was still Idle, otherwise
+		/// cancelled.
+		/// </summary>
+		[JsonIgnore]
+		public KitchenOrderModifierState ModifierState => !Deleted
+			? KitchenOrderModifierState.Active
+			: ProcessingStatus == KitchenOrderItemProcessingStatus.Idle
+				? KitchenOrderModifierState.CancelledBeforeCooking
+				: KitchenOrderModifierState.Cancelled;
+
 		[JsonIgnore]
 		public int SortOrderRank { get; set; }
 

@@ -449,7 +449,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 ImageUrl = null,
                 ProductSizeAssemblyStrategy = chart.ProductSizeAssemblyStrategy == ProductSizeAssemblyStrategy.Specific
                     ? ProductSizeAssemblyStrategyDto.Specific
-                    : ProductSizeAssemblyStrategyDto.Universal,
+                    : ProductSizeAssemblyStrategyDto.Common,
                 Items = items
             };
 
@@ -676,7 +676,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 ImageId = chart.ImageId?.ToString(),
                 ProductSizeAssemblyStrategy = chart.ProductSizeAssemblyStrategy == ProductSizeAssemblyStrategy.Specific
                     ? ProductSizeAssemblyStrategyDto.Specific
-                    : ProductSizeAssemblyStrategyDto.Universal,
+                    : ProductSizeAssemblyStrategyDto.Common,
                 ItemsCount = chart.Items?.Count ?? 0
             };
         }

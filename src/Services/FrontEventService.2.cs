@@ -4,15 +4,10 @@ using System.Linq;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Security;
-using Brarovo.Front.Api.WebKDS.Controllers.Models;
 using Brarovo.Front.Api.WebKDS.Extensions;
 using Brarovo.Front.Api.WebKDS.Models;
 using Newtonsoft.Json;
-using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.WebKDS.SignalR;
-using Brarovo.Front.Api.Data.Settings;
 using Brarovo.Front.Api.WebKDS.Storage;
-using Brarovo.Front.Api.WebKDS.Models.HistoryData;
 
 namespace Brarovo.Front.Api.WebKDS.Services
 {

@@ -1,9 +1,7 @@
-using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using Brarovo.Front.Api.Attributes;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Security;
@@ -17,7 +15,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
-using QRCoder;
 
 using Brarovo.Front.Api.WebKDS.Converters;
 using Brarovo.Front.Api.WebKDS.Models;

@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Data.Kitchen;
-using Brarovo.Front.Api.Data.Operations;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Exceptions;
-using Brarovo.Front.Api.V10Preview2;
 using Brarovo.Front.Api.WebKDS.Extensions;
 using Brarovo.Front.Api.WebKDS.Helpers;
-using Brarovo.Front.Api.WebKDS.Infrastructure.DataCenter;
 using Brarovo.Front.Api.WebKDS.Infrastructure.Http.Requests;
 using Brarovo.Front.Api.WebKDS.Infrastructure.Http.Responses;
 using Brarovo.Front.Api.WebKDS.Models;
-using Brarovo.Front.Api.WebKDS.Notifications;
 
 namespace Brarovo.Front.Api.WebKDS.Services
 {

@@ -8,11 +8,8 @@ using Brarovo.Front.Api.WebKDS.Converters;
 using Brarovo.Front.Api.WebKDS.Extensions;
 using Brarovo.Front.Api.WebKDS.Helpers;
 using Brarovo.Front.Api.WebKDS.Infrastructure;
-using Brarovo.Front.Api.WebKDS.Infrastructure.Http.Extensions;
 using Brarovo.Front.Api.WebKDS.Infrastructure.Http.Responses;
-using Brarovo.Front.Api.WebKDS.Infrastructure.Logging;
 using Brarovo.Front.Api.WebKDS.Models;
-using Brarovo.Front.Api.WebKDS.Services.Operations;
 
 namespace Brarovo.Front.Api.WebKDS.Services
 {

@@ -202,7 +202,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     }
                 }
 
-                string paymentStatus = BumpPaymentPolicy.GetPaymentStatus(baseOrder);
+                bool? paymentStatus = BumpPaymentPolicy.GetPaymentStatus(baseOrder);
                 // The first argument is always false here, because a true value returned earlier.
                 bool blocked = BumpPaymentPolicy.IsBlocked(
                     screenDto?.BumpUnpaidOrders ?? false,
@@ -319,8 +319,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     // The first predicate matching both the dish's production place and its
                     // current web status wins.
                     var predicate = mainItemPredicates.FirstOrDefault(x =>
-                        x.ProductionPlaceId == sourceItem1.Kitchen?.Id &&
-                        x.WebKitchenStatus == (WebKitchenStatus)kitchenStatus);
+                        x.ProductionPlace == sourceItem1.Kitchen?.Id &&
+                        x.ShowStatus == (WebKitchenStatus)kitchenStatus);
                     if (predicate != null)
                     {
                         try

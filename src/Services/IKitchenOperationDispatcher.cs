@@ -12,7 +12,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
         /// <summary>
         /// Изменяет статус блюд и отдельных модификаторов кухонного заказа.
         /// </summary>
-        void ChangeItemsStatus(IKitchenOrder order, IReadOnlyList<IKitchenOrderCookingItem> cookingItems, IReadOnlyList<IKitchenOrderModifierItem> separateModifiers, KitchenOrderItemProcessingStatus newStatus, ICredentials credentials);
+        bool ChangeItemsStatus(IKitchenOrder order, IReadOnlyList<IKitchenOrderCookingItem> cookingItems, IReadOnlyList<IKitchenOrderModifierItem> separateModifiers, KitchenOrderItemProcessingStatus newStatus, ICredentials credentials);
 
         /// <summary>
         /// Устанавливает статус кухонного заказа.

@@ -12,5 +12,6 @@ namespace Brarovo.Front.Api.WebKDS.Services
         /// </summary>
         bool PackedStatusOnCookingEnabled { get; }
         bool DisplayRelativeNumberOfModifiers { get; }
+        bool HasKitchenScreen(System.Guid kitchenId);
     }
 }

@@ -12,5 +12,6 @@ namespace Brarovo.Front.Api.WebKDS.Services
         /// </summary>
         ConcurrentDictionary<string, WebKDSScreen> CachedOrders { get; }
         void UpdateScreen(string eventName, Guid kitchenOrderId, string screenCode = null);
+        void ForceNotifyScreen(string eventName, string screenCode);
     }
 }

@@ -9,5 +9,10 @@ namespace Brarovo.Front.Api.WebKDS.Services
         /// Returns cached settings rather than reading storage.
         /// </summary>
         KdsSettingsData GetCached();
+
+        /// <summary>
+        /// Fetches the configuration now and tells the result in a host message.
+        /// </summary>
+        System.Threading.Tasks.Task RequestSettingsAsync();
     }
 }

@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     KdsStatus = KitchenItemStatusMapper.MapRowStatus(
                         item.ProcessingStatus,
                         packedStatusOnCookingEnabled,
-                        estimatedCookingBeginTime: item.EstimatedCookingBeginTime.HasValue,
+                        hasEstimatedCookingBeginTime: item.EstimatedCookingBeginTime.HasValue,
                         isDeleted: item.Deleted),
                     EstimatedCookingBeginTime = NormalizeTime(item.EstimatedCookingBeginTime),
                     Processing1BeginTime = NormalizeTime(item.Processing1BeginTime),
@@ -122,7 +122,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     KdsStatus = KitchenItemStatusMapper.MapRowStatus(
                         modifier.ProcessingStatus,
                         packedStatusOnCookingEnabled,
-                        estimatedCookingBeginTime: modifier.EstimatedCookingBeginTime.HasValue,
+                        hasEstimatedCookingBeginTime: modifier.EstimatedCookingBeginTime.HasValue,
                         isDeleted: modifier.Deleted),
                     EstimatedCookingBeginTime = NormalizeTime(modifier.EstimatedCookingBeginTime),
                     Processing1BeginTime = NormalizeTime(modifier.Processing1BeginTime),
@@ -1549,8 +1549,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
         /// <summary>Строка взята в работу.</summary>
         private static bool IsStarted(KDSItemKitchenStatus kdsStatus)
         {
-            // Relies on the enum order: every status from Cook up to Packed counts as started.
-            return kdsStatus >= KDSItemKitchenStatus.Cook && kdsStatus <= KDSItemKitchenStatus.Packed;
+            // Relies on the enum order: every status from Processing1 up to Packed counts as started.
+            return kdsStatus >= KDSItemKitchenStatus.Processing1 && kdsStatus <= KDSItemKitchenStatus.Packed;
         }
 
         /// <summary>Строка завершена: Processed, Packed или Served.</summary>

@@ -1465,7 +1465,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 kitchenStatus,
                 itemGuid: orderItemProduct.Id.ToString(),
                 amount: FormatItemAmount(orderItemProduct.Amount),
-                size: sizeName,
+                sizeName: sizeName,
                 deleted: false)
             {
                 SourceCookingItem = kitchenItem,
@@ -1592,7 +1592,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 kitchenStatus,
                 itemGuid: orderItemProduct.Id.ToString(),
                 amount: FormatItemAmount(orderItemProduct.PrimaryComponent?.Amount ?? 0),
-                size: sizeName,
+                sizeName: sizeName,
                 deleted: false)
             {
                 SourceCookingItem = kitchenItem,

@@ -16,7 +16,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
         public PerformanceLoggingService(AppSettings appSettings)
         {
-            _logPerformance = appSettings.LogPerformance;
+            _logPerformance = appSettings.ExtendedLogging;
         }
 
         /// <summary>

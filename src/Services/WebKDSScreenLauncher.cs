@@ -48,7 +48,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 PluginContext.Log.Warn($"Unable to find logs directory: {exc.Message}");
             }
 
-            CreateZipArchive(cashServerLogsPath, appSettings.LogPerformance);
+            CreateZipArchive(cashServerLogsPath, appSettings.ExtendedLogging);
             var launchPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "webkdsScreen.exe");
             PluginContext.Log.Info($"WebKDSScreenApp launch [path: {launchPath}, url: {url}]");
         }

@@ -11,12 +11,16 @@ namespace Brarovo.Front.Api
         public static HostLog Log { get; private set; }
         public static HostIntegration Integration { get; private set; }
         public static HostLicensing Licensing { get; private set; }
+        public static HostOperations Operations { get; private set; }
+        public static HostNotifications Notifications { get; private set; }
 
         public static void Initialize(HostLog log, HostIntegration integration, HostLicensing licensing)
         {
             Log = log;
             Integration = integration;
             Licensing = licensing;
+            Notifications = new HostNotifications();
+            Operations = new HostOperations(log, Notifications);
         }
     }
 

@@ -124,6 +124,13 @@ namespace Brarovo.Front.Api.Data.Kitchen
         bool IsHidden { get; }
     }
 
+    /// <summary>A kitchen status a section offers.</summary>
+    public class KitchenStatusInfo
+    {
+        public KitchenOrderItemProcessingStatus Status { get; set; }
+        public string Name { get; set; }
+    }
+
     public interface ITimePeakInterval
     {
         TimeSpan Begin { get; }

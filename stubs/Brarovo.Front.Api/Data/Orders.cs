@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.Data.Orders
     {
         DeliveryStatus DeliveryStatus { get; }
         string ClientName { get; }
-        DateTime? ExpectedDeliverTime { get; }
+        DateTime ExpectedDeliverTime { get; }
     }
 
     public interface IOrderRootItem

@@ -20,6 +20,11 @@ namespace Brarovo.Front.Api.WebKDS.Infrastructure.Http.Requests
         public Brarovo.Front.Api.WebKDS.Models.KDSOrderKitchenStatus? OrderTargetStatus { get; set; }
         /// <summary>Множество отменяемых действий из одного события</summary>
         public List<UndoAction> Actions { get; set; }
+
+        /// <summary>
+        /// The client's id of the operation, the same one given with the bump it undoes.
+        /// </summary>
+        public Guid? OperationId { get; set; }
     }
 
     /// <summary>Одно отменяемое действие (блюдо, модификатор или гость)</summary>

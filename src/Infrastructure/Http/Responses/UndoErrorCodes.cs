@@ -32,6 +32,16 @@ namespace Brarovo.Front.Api.WebKDS.Infrastructure.Http.Responses
         /// <summary>
         /// Заказ не найден
         /// </summary>
-        ORDER_NOT_FOUND
+        ORDER_NOT_FOUND,
+
+        /// <summary>
+        /// Отменяемое действие уже устарело
+        /// </summary>
+        STALE_UNDO,
+
+        /// <summary>
+        /// Хост запретил операцию этому пользователю
+        /// </summary>
+        PERMISSION_DENIED
     }
 }

@@ -249,7 +249,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
         }
 
         /// <summary>
-        /// Entries that are New, Cancelled, Deleted or SERVED are ignored. If all remaining entries
+        /// Entries that are Unknown, Cancelled, Deleted or SERVED are ignored. If all remaining entries
         /// are finished, the lowest stage wins; otherwise the highest stage among the unfinished
         /// entries wins. For example, entries at COOKING_1 and COOKING_3 that are both still in
         /// progress place the order in COOKING_3.
@@ -264,7 +264,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
             {
                 if (entry == null || entry.Deleted)
                     continue;
-                if (entry.KitchenStatus == KDSItemKitchenStatus.New ||
+                if (entry.KitchenStatus == KDSItemKitchenStatus.Unknown ||
                     entry.KitchenStatus == KDSItemKitchenStatus.Cancelled)
                     continue;
                 if (entry.CookingStatus == WebKitchenStatus.SERVED)

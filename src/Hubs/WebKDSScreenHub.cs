@@ -2,12 +2,11 @@ using System;
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Brarovo.Front.Api.DigitalSignage;
-using Brarovo.Front.Api.DigitalSignage.Models;
+using Brarovo.Front.Api.WebKDS.Models;
 using System.Threading.Tasks;
-using Brarovo.Front.Api.DigitalSignage.Hubs.Interfaces;
+using Brarovo.Front.Api.WebKDS.Hubs.Interfaces;
 
-namespace Brarovo.Front.Api.DigitalSignage.Hubs
+namespace Brarovo.Front.Api.WebKDS.Hubs
 {
     public class LogRequest
     {

@@ -7,14 +7,14 @@ using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Organization.Sections;
 
-namespace Brarovo.Front.Api.DigitalSignage.Services
+namespace Brarovo.Front.Api.WebKDS.Services
 {
     /// <summary>
     /// Кэширует данные о ресторане (валюта, секции, курсы, статусы кухни).
     /// Исключает повторные обращения к Operations API в горячем коде.
     /// Всегда предоставляет последнее успешно загруженное состояние (stale-while-revalidate).
     /// </summary>
-    public class RestaurantCacheService : IDisposable
+    public class RestaurantCacheService : IRestaurantCacheService, IDisposable
     {
         /// <summary>
         /// Readers share the lock, while Refresh takes it exclusively so no reader sees a
@@ -28,8 +28,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         private volatile bool _initialized;
 
         // Кэшированные значения (всегда содержат последнее успешно загруженное состояние)
+        private readonly ISettingsService _settingsService;
         private ICurrencySettings _cachedCurrency;
         private bool _cachedPackedStatusOnCookingEnabled;
+        private bool _cachedDisplayRelativeNumberOfModifiers;
         private Dictionary<Guid, List<KitchenStatusInfo>> _cachedKitchenStatusesBySection;
         private IReadOnlyList<IRestaurantSection> _cachedSections;
         private Dictionary<string, string> _cachedCourseNames;
@@ -39,7 +41,33 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
         /// </summary>
         private Dictionary<int, string> _cachedCourseCustomNames;
 
+        public RestaurantCacheService(ISettingsService settingsService)
+        {
+            _settingsService = settingsService;
+        }
+
         // --- Публичный доступ (thread-safe, всегда отдаёт stale-значение или fallback) ---
+
+        public bool DisplayRelativeNumberOfModifiers
+        {
+            get
+            {
+                EnsureInitialized();
+                _lock.EnterReadLock();
+                try { return _cachedDisplayRelativeNumberOfModifiers; }
+                finally { _lock.ExitReadLock(); }
+            }
+        }
+
+        /// <summary>
+        /// True when a screen of the current settings shows dishes of this cooking place, so
+        /// someone bumps them there.
+        /// </summary>
+        public bool HasKitchenScreen(Guid kitchenId)
+        {
+            var screens = _settingsService.GetCached()?.Screens;
+            return screens != null && screens.Any(s => s?.MainItemPredicates?.Any(p => p.ProductionPlace == kitchenId) == true);
+        }
 
         public bool PackedStatusOnCookingEnabled
         {
@@ -146,6 +174,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
 
                 _cachedPackedStatusOnCookingEnabled = restaurant.PackedStatusOnCookingEnabled;
                 _cachedCurrency = restaurant.Currency;
+                _cachedDisplayRelativeNumberOfModifiers = restaurant.DisplayRelativeNumberOfModifiers;
 
                 // Курсы
                 var courseNames = new Dictionary<string, string>();

@@ -1,0 +1,9 @@
+namespace Brarovo.Front.Api.WebKDS.Models
+{
+    public enum KitchenOrderModifierState
+    {
+        Active,
+        Cancelled,
+        CancelledBeforeCooking
+    }
+}
