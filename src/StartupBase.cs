@@ -74,8 +74,9 @@ namespace Brarovo.Front.Api.WebKDS
             {
                 if (!context.Request.Path.Value.StartsWith("/api", StringComparison.OrdinalIgnoreCase))
                 {
-                    var indexPath = Path.Combine(env.WebRootPath, "index.html");
-                    if (File.Exists(indexPath))
+                    // Without a wwwroot folder there is no web root, and so no index.html.
+                    var indexPath = env.WebRootPath == null ? null : Path.Combine(env.WebRootPath, "index.html");
+                    if (indexPath != null && File.Exists(indexPath))
                     {
                         context.Response.ContentType = "text/html";
                         await context.Response.WriteAsync(File.ReadAllText(indexPath));

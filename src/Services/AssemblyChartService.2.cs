@@ -31,6 +31,19 @@ namespace Brarovo.Front.Api.WebKDS.Services
         private readonly object _resetGate = new object();
         private CacheState _cache;
 
+        /// <summary>
+        /// Loads charts and images from the host; recipes are available only with the recipes
+        /// licence module.
+        /// </summary>
+        public AssemblyChartService(IScreenUpdateService screenUpdateService)
+            : this(
+                screenUpdateService,
+                product => PluginContext.Operations.GetAssemblyCharts(product),
+                chart => chart.ImageId.HasValue ? PluginContext.Operations.GetAssemblyChartImage(chart.ImageId.Value) : null,
+                () => PluginContext.Licensing.IsEnabled(LicenseModuleIds.RecipesApi))
+        {
+        }
+
         internal AssemblyChartService(
             IScreenUpdateService screenUpdateService,
             Func<IProduct, IReadOnlyList<IAssemblyChart>> loadCharts,

@@ -272,7 +272,7 @@ namespace Brarovo.Front.Api.WebKDS.Settings
                             CreateSetting("CustomPfxPath",                       GetJson("CustomPfxPath", Properties.Settings.Default.CustomPfxPath ?? "")),
                             CreateSetting("CustomPfxPassword",                   GetJson("CustomPfxPassword", Properties.Settings.Default.CustomPfxPassword ?? "")),
                             CreateSetting("CertificateDnsNames",                 GetJsonArr("CertificateDnsNames", "")),
-                            CreateSetting("ExtendedLogging",                     GetJsonBool("ExtendedLogging", Properties.Settings.Default.ExtendedLogging)),
+                            CreateSetting("ExtendedLogging",                     GetJsonBool("ExtendedLogging", bool.Parse(GetJsonBool("LogPerformance", Properties.Settings.Default.ExtendedLogging)))),
                             CreateSetting("ShowKitchenOrdersFromAllTerminalGroups", GetJsonBool("ShowKitchenOrdersFromAllTerminalGroups", Properties.Settings.Default.ShowKitchenOrdersFromAllTerminalGroups)),
                             CreateSetting("UseOnlyLocalSettings",                GetJsonBool("UseOnlyLocalSettings", Properties.Settings.Default.UseOnlyLocalSettings)),
                             CreateSetting("SelfSignedCertificateBase64",         "")

@@ -97,12 +97,9 @@ namespace Brarovo.Front.Api
             {
                 added = !_orders.ContainsKey(order.Id);
                 _orders[order.Id] = order;
-                kitchenOrder = _kitchenOrders.Values.FirstOrDefault(k => k.BaseOrderId == order.Id);
-                if (kitchenOrder == null)
-                {
-                    kitchenOrder = new HostKitchenOrder { Id = Guid.NewGuid(), BaseOrderId = order.Id };
-                    _kitchenOrders[kitchenOrder.Id] = kitchenOrder;
-                }
+                kitchenOrder = _kitchenOrders.Values.FirstOrDefault(k => k.BaseOrderId == order.Id)?.Clone()
+                               ?? new HostKitchenOrder { Id = Guid.NewGuid(), BaseOrderId = order.Id };
+                _kitchenOrders[kitchenOrder.Id] = kitchenOrder;
 
                 var orderInterface = (IOrder)order;
                 kitchenOrder.Number = order.Number;
@@ -141,7 +138,7 @@ namespace Brarovo.Front.Api
                             row.Modifiers.Add(modifierRow);
                         }
                         modifierRow.Product = modifier.Product;
-                        modifierRow.Amount = modifier.Amount * item.Amount;
+                        modifierRow.Amount = modifier.Amount;
                         modifierRow.AmountIndependentOfParentAmount = modifier.AmountIndependentOfParentAmount;
                         modifierRow.IsSeparate = modifier.IsSeparate;
                         modifierRow.IsHidden = modifier.IsHidden;
@@ -222,6 +219,8 @@ namespace Brarovo.Front.Api
             {
                 if (kitchenOrder == null || !_kitchenOrders.TryGetValue(kitchenOrder.Id, out own))
                     return false;
+                own = own.Clone();
+                _kitchenOrders[own.Id] = own;
                 var now = DateTime.Now;
                 foreach (var item in items ?? Array.Empty<IKitchenOrderCookingItem>())
                 {
@@ -257,6 +256,8 @@ namespace Brarovo.Front.Api
             {
                 if (kitchenOrder == null || !_kitchenOrders.TryGetValue(kitchenOrder.Id, out own))
                     return;
+                own = own.Clone();
+                _kitchenOrders[own.Id] = own;
                 own.ProcessingStatus = status;
                 own.Revision++;
             }

@@ -204,6 +204,8 @@ namespace Brarovo.Front.Api.Host
         public bool IsSeparate { get; set; }
         public bool IsHidden { get; set; }
         IProduct IKitchenOrderModifierItem.Product => Product;
+
+        public HostKitchenModifier Clone() => (HostKitchenModifier)MemberwiseClone();
     }
 
     public class HostKitchenItem : HostCookingState, IKitchenOrderProductItem
@@ -222,6 +224,13 @@ namespace Brarovo.Front.Api.Host
         FoodValue IKitchenOrderProductItem.FoodValue => Product?.FoodValue;
         IReadOnlyList<IKitchenOrderModifierItem> IKitchenOrderProductItem.Modifiers => Modifiers;
         IReadOnlyList<IKitchenOrderZeroAmountModifierData> IKitchenOrderProductItem.ZeroAmountModifiersData => Array.Empty<IKitchenOrderZeroAmountModifierData>();
+
+        public HostKitchenItem Clone()
+        {
+            var copy = (HostKitchenItem)MemberwiseClone();
+            copy.Modifiers = Modifiers.Select(m => m.Clone()).ToList();
+            return copy;
+        }
     }
 
     public class HostKitchenOrder : IKitchenOrder
@@ -241,6 +250,17 @@ namespace Brarovo.Front.Api.Host
         public KitchenOrderProcessingStatus ProcessingStatus { get; set; }
         public List<HostKitchenItem> Items { get; set; } = new List<HostKitchenItem>();
         IReadOnlyList<IKitchenOrderCookingItem> IKitchenOrder.Items => Items;
+
+        /// <summary>
+        /// The host never changes a kitchen order the plug-in already holds: a change makes a new
+        /// copy with a higher revision.
+        /// </summary>
+        public HostKitchenOrder Clone()
+        {
+            var copy = (HostKitchenOrder)MemberwiseClone();
+            copy.Items = Items.Select(i => i.Clone()).ToList();
+            return copy;
+        }
     }
 
     public class HostTerminalSettings
@@ -249,11 +269,16 @@ namespace Brarovo.Front.Api.Host
         public System.Globalization.CultureInfo UICulture { get; set; }
     }
 
+    public class HostCurrencySettings : Data.Organization.ICurrencySettings
+    {
+        public string IsoName { get; set; } = "RUB";
+    }
+
     public class HostRestaurant
     {
         public bool PackedStatusOnCookingEnabled { get; set; }
         public bool DisplayRelativeNumberOfModifiers { get; set; }
-        public Data.Organization.ICurrencySettings Currency { get; set; }
+        public HostCurrencySettings Currency { get; set; } = new HostCurrencySettings();
         public Dictionary<int, string> CourseCustomNames { get; set; }
     }
 

@@ -10,13 +10,14 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using Brarovo.Front.Api.WebKDS.Settings;
 using Asn1OctetString = Org.BouncyCastle.Asn1.Asn1OctetString;
 using GeneralName = Org.BouncyCastle.Asn1.X509.GeneralName;
 using GeneralNames = Org.BouncyCastle.Asn1.X509.GeneralNames;
 using ExtendedKeyUsage = Org.BouncyCastle.Asn1.X509.ExtendedKeyUsage;
 using KeyPurposeID = Org.BouncyCastle.Asn1.X509.KeyPurposeID;
 
-namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
+namespace Brarovo.Front.Api.WebKDS.Infrastructure.Certificate
 {
     /// <summary>
     /// Manages the self-signed TLS certificate for the plugin's HTTPS/WSS server.
@@ -74,7 +75,20 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
         private const string SignatureAlgorithm = "SHA256WithRSA";
 
         private readonly string _pfxPath;
+        private readonly string _configsDirectory;
         private X509Certificate2 _currentCertificate;
+
+        /// <summary>Port of the HTTP listener, for the addresses handed to screens.</summary>
+        public int HttpPort { get; set; }
+
+        /// <summary>Port of the HTTPS listener, for the addresses handed to screens.</summary>
+        public int HttpsPort { get; set; }
+
+        /// <summary>
+        /// The generated PFX as Base64, kept in the plug-in settings file. When the PFX file is
+        /// missing it is restored from this copy; each newly generated certificate is saved here.
+        /// </summary>
+        public string SelfSignedCertificateBase64 { get; set; }
 
         /// <summary>
         /// Default: true. Set to false when HTTPS is disabled.
@@ -124,6 +138,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
             if (configsDirectory == null)
                 throw new ArgumentNullException(nameof(configsDirectory));
 
+            _configsDirectory = configsDirectory;
             var pfxDirectory = Path.Combine(configsDirectory, CertificateRelativePath);
             _pfxPath = Path.Combine(pfxDirectory, CertificateFileName);
         }
@@ -145,6 +160,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
             }
 
             PluginContext.Log.Info("CertificateManager: checking certificate at " + _pfxPath);
+            RestorePfxFromSettings();
 
             // Check if PFX file exists
             if (File.Exists(_pfxPath))
@@ -241,6 +257,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
 
             // Save PFX to disk
             File.WriteAllBytes(_pfxPath, pfxBytes);
+            SelfSignedCertificateBase64 = Convert.ToBase64String(pfxBytes);
+            AppConfigReader.SaveSetting(_configsDirectory, "SelfSignedCertificateBase64", SelfSignedCertificateBase64);
 
             // Load certificate from PFX for Kestrel
             _currentCertificate = LoadCertificate(_pfxPath);
@@ -313,6 +331,26 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
         // --- Private methods ---
 
         /// <summary>
+        /// Writes the PFX file from the Base64 copy in the settings when the file is missing; a
+        /// copy that is not Base64 is logged and ignored.
+        /// </summary>
+        private void RestorePfxFromSettings()
+        {
+            if (File.Exists(_pfxPath) || string.IsNullOrWhiteSpace(SelfSignedCertificateBase64))
+                return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_pfxPath));
+                File.WriteAllBytes(_pfxPath, Convert.FromBase64String(SelfSignedCertificateBase64.Trim()));
+                PluginContext.Log.Info("CertificateManager: certificate restored from SelfSignedCertificateBase64.");
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Warn("CertificateManager: SelfSignedCertificateBase64 could not be restored: " + ex.Message);
+            }
+        }
+
+        /// <summary>
         /// Loads a custom PFX file configured by the user. Validates the file exists,
         /// can be loaded (with optional password), and contains a private key.
         /// If any step fails, HTTPS is disabled and an error is logged.
@@ -335,7 +373,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Infrastructure.Certificate
                 // disabled even if the caller catches the exception.
                 HttpsEnabled = false;
                 var error = $"CertificateManager: custom PFX file not found at '{resolvedPath}'. HTTPS has been disabled. " +
-                            "Please check the 'CustomPfxPath' setting in appsettings.json.";
+                            "Please check the 'CustomPfxPath' setting in Brarovo.Front.Api.WebKDS.dll.config.";
                 PluginContext.Log.Error(error);
                 throw new FileNotFoundException(error, resolvedPath);
             }
