@@ -21,6 +21,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
         private readonly KdsSqliteStorage _storage;
         private readonly OrderBalancerService _balancer;
         private readonly IHubContext<WebKDSScreenHub, IWebKDSScreenHubClient> _hubContext;
+        private readonly IServiceProvider _services;
         private readonly ConcurrentDictionary<string, ScreenActivityRecord> _screens;
         private readonly ConcurrentDictionary<string, QueueActivityRecord> _queues;
         private readonly object _sync = new object();
@@ -29,8 +30,10 @@ namespace Brarovo.Front.Api.WebKDS.Services
         public ScreenActivityService(
             KdsSqliteStorage storage,
             OrderBalancerService balancer,
-            IHubContext<WebKDSScreenHub, IWebKDSScreenHubClient> hubContext)
+            IHubContext<WebKDSScreenHub, IWebKDSScreenHubClient> hubContext,
+            IServiceProvider services = null)
         {
+            _services = services;
             _storage = storage ?? throw new ArgumentNullException(nameof(storage));
             _balancer = balancer;
             _hubContext = hubContext;
@@ -110,6 +113,10 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
             _hubContext?.Clients.All.ScreenActivityUpdated(GetActivities());
             SyncToCloud();
+            // A screen switched on catches up with the orders it was not given while inactive.
+            // Looked up on use: the screen update service itself depends on this one.
+            if (active)
+                (_services?.GetService(typeof(ScreenUpdateService)) as ScreenUpdateService)?.UpdateFull("ScreenActivity");
             return true;
         }
 

@@ -33,23 +33,23 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
 
         /// <summary>
         /// An unknown or null mode code yields noSort rather than an error, so callers always get a
-        /// usable comparator.
+        /// usable comparator. Codes match ignoring case, as SortDefaults accepts them.
         /// </summary>
         public IOrderComparator Create(string sortOrderMode, string sortOrderParams)
         {
-            switch (sortOrderMode)
+            switch (sortOrderMode?.ToLowerInvariant())
             {
-                case "noSort":
+                case "nosort":
                     return _noSort;
-                case "byOrderNumber":
+                case "byordernumber":
                     // Only the direction matters for these modes, so one of two prebuilt instances
                     // is returned instead of allocating.
                     var dir1 = SortDefaults.ParseDirection(sortOrderParams);
                     return dir1 == SortDirection.Desc ? _byOrderNumberDesc : _byOrderNumber;
-                case "byFirstPrintTime":
+                case "byfirstprinttime":
                     var dir2 = SortDefaults.ParseDirection(sortOrderParams);
                     return dir2 == SortDirection.Desc ? _byFirstPrintTimeDesc : _byFirstPrintTime;
-                case "byStatusTime":
+                case "bystatustime":
                     // A new instance on every call, since each call can carry a different status
                     // order.
                     return new ByStatusTimeComparator(sortOrderParams);
