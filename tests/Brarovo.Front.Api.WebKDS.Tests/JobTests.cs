@@ -336,9 +336,13 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         public async Task Job21_TimersKeepIndicatorsAndStorage()
         {
             _plugin.Cloud.Push(NextConfiguration(c => ((JArray)c["roles"][0]["properties"]).Add(new JObject { ["code"] = "showCookIndicators", ["value"] = true })));
-            _plugin.AddOrder("order1.json");
+            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 21; foreach (var i in o["items"]) i["id"] = Guid.NewGuid(); });
+            var before = await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, 21) != null && s["indicators"]?.Type == JTokenType.Object);
+            var inProgress = (int)before["indicators"]["inProgress"];
 
-            await _plugin.WaitForScreen("HOT", s => s["indicators"] != null && s["indicators"].Type != JTokenType.Null);
+            // A status change alone refreshes the order, not the indicators: the timer does.
+            _plugin.Host.ChangeKitchenOrderItemsProcessingStatus(kitchenOrder, kitchenOrder.Items.Take(1).ToList(), null, Data.Kitchen.KitchenOrderItemProcessingStatus.Processing1);
+            await _plugin.WaitForScreen("HOT", s => (int)s["indicators"]["inProgress"] == inProgress + 1, attempts: 900);
 
             var storage = _plugin.Get<KdsSqliteStorage>();
             storage.UpsertBumpedOrder(new BumpOrderRecord { OrderId = Guid.NewGuid(), ScreenCode = "OLD", DateTime = DateTime.Now.AddDays(-30) });

@@ -91,10 +91,10 @@ namespace Brarovo.Front.Api.WebKDS.Tests
             (client ?? Http).PostAsync(path, new StringContent(body is string text ? text : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
 
         /// <summary>The screen's order list, once it satisfies the condition.</summary>
-        public async Task<JObject> WaitForScreen(string code, Func<JObject, bool> condition)
+        public async Task<JObject> WaitForScreen(string code, Func<JObject, bool> condition, int attempts = 100)
         {
             JObject screen = null;
-            for (var i = 0; i < 100; i++)
+            for (var i = 0; i < attempts; i++)
             {
                 var response = await Http.GetAsync("api/screen-orders/" + code);
                 if (response.StatusCode == HttpStatusCode.OK)
