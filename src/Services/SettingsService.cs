@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.WebKDS.Hubs;
@@ -239,12 +240,12 @@ namespace Brarovo.Front.Api.WebKDS.Services
         {
             var data = new KdsSettingsData
             {
-                Screens = response.Screens ?? new System.Collections.Generic.List<KdsScreenDto>(),
-                Roles = response.Roles ?? new System.Collections.Generic.Dictionary<Guid, KdsRoleDto>(),
-                Queues = response.Queues ?? new System.Collections.Generic.Dictionary<Guid, KdsQueueDto>(),
-                QueueTypes = response.QueueTypes ?? new System.Collections.Generic.Dictionary<Guid, KdsQueueTypeDto>(),
-                QueueGroups = response.QueueGroups ?? new System.Collections.Generic.Dictionary<Guid, KdsQueueGroupDto>(),
-                Headers = response.Headers ?? new System.Collections.Generic.List<KdsHeaderDto>(),
+                Screens = response.Screens ?? new List<KdsScreenDto>(),
+                Roles = response.Roles ?? new Dictionary<Guid, KdsRoleDto>(),
+                Queues = response.Queues ?? new Dictionary<Guid, KdsQueueDto>(),
+                QueueTypes = response.QueueTypes ?? new Dictionary<Guid, KdsQueueTypeDto>(),
+                QueueGroups = response.QueueGroups ?? new Dictionary<Guid, KdsQueueGroupDto>(),
+                Headers = response.Headers ?? new List<KdsHeaderDto>(),
                 BalancerMaxOrderLifetimeMinutes = response.BalancerMaxOrderLifetimeMinutes ?? 720,
                 BalancerFinishedRetentionMinutes = response.BalancerFinishedRetentionMinutes ?? 30,
                 MultiWorkshopProductionPlace = response.MultiWorkshopProductionPlace,

@@ -30,23 +30,23 @@ namespace Brarovo.Front.Api.WebKDS.Infrastructure.Http
 
         [HttpPost("item")]
         public ActionResult BumpItem([FromBody] BumpEvent request) =>
-            Bump(request?.ScreenCode, request, request?.ItemId, null,
+            Bump(request?.ScreenCode, request?.OrderId, request?.ItemId, null,
                 credentials => _frontEventService.BumpItem(request.OrderId, request.ItemId, request.ScreenCode, credentials));
 
         /// <summary>ItemId carries the modifier's id.</summary>
         [HttpPost("modifier")]
         public ActionResult BumpModifier([FromBody] BumpEvent request) =>
-            Bump(request?.ScreenCode, request, null, request?.ItemId,
+            Bump(request?.ScreenCode, request?.OrderId, null, request?.ItemId,
                 credentials => _frontEventService.BumpModifier(request.OrderId, request.ItemId, request.ScreenCode, credentials));
 
         [HttpPost("order")]
         public ActionResult BumpOrder([FromBody] BumpEvent request) =>
-            Bump(request?.ScreenCode, request, null, null,
+            Bump(request?.ScreenCode, request?.OrderId, null, null,
                 credentials => _frontEventService.BumpOrder(request.OrderId, request.ScreenCode, credentials));
 
         [HttpPost("course")]
         public ActionResult BumpCourse([FromBody] BumpCourseRequest request) =>
-            Bump(request?.ScreenCode, request == null ? null : new BumpEvent { OrderId = request.OrderId, ScreenCode = request.ScreenCode }, null, null,
+            Bump(request?.ScreenCode, request?.OrderId, null, null,
                 credentials => _frontEventService.BumpCourse(request.OrderId, request.CourseNumber, request.ScreenCode, credentials));
 
         /// <summary>Why a bump would be blocked; the reason is null when it is allowed.</summary>
@@ -86,9 +86,9 @@ namespace Brarovo.Front.Api.WebKDS.Infrastructure.Http
             }
         }
 
-        private ActionResult Bump(string screenCode, BumpEvent target, Guid? itemId, Guid? modifierId, Action<ICredentials> bump)
+        private ActionResult Bump(string screenCode, Guid? orderId, Guid? itemId, Guid? modifierId, Action<ICredentials> bump)
         {
-            if (target == null || string.IsNullOrEmpty(screenCode))
+            if (orderId == null || string.IsNullOrEmpty(screenCode))
             {
                 return BadRequest(new { error = "Request body with a screen code is required" });
             }
@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.WebKDS.Infrastructure.Http
 
             try
             {
-                var reason = _frontEventService.GetBumpBlockReason(target.OrderId, screenCode, itemId, modifierId);
+                var reason = _frontEventService.GetBumpBlockReason(orderId.Value, screenCode, itemId, modifierId);
                 if (reason != null)
                 {
                     return StatusCode(409, new { error = "BUMP_BLOCKED", reason });
