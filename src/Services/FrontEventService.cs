@@ -358,12 +358,13 @@ namespace Brarovo.Front.Api.WebKDS.Services
                                         }
                                     }
 
-                                    // Then every separate modifier that is not cancelled,
-                                    // including ones hidden by the screen filter, is written with
-                                    // its own cached ProcessingStatus. There is one dispatcher
-                                    // call per distinct status value.
+                                    // Then every separate modifier that is not cancelled and is
+                                    // hidden by the screen filter is written with its own cached
+                                    // ProcessingStatus. There is one dispatcher call per distinct
+                                    // status value.
                                     foreach (var separateModifierGroup in cachedItem.UnfilteredSeparateModifiers
                                         .Where(x => x != null &&
+                                               !cachedItem.Modifiers.Contains(x) &&
                                                x.ModifierState != KitchenOrderModifierState.Cancelled &&
                                                x.ModifierState != KitchenOrderModifierState.CancelledBeforeCooking)
                                         .GroupBy(x => x.ProcessingStatus))

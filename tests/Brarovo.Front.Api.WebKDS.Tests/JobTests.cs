@@ -199,10 +199,12 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         [Fact]
         public async Task Job12_BumpsMoveDishesOrdersAndCoursesInTheHost()
         {
-            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 12; foreach (var i in o["items"]) { i["id"] = Guid.NewGuid(); i["modifiers"]?.ToList().ForEach(m => m["id"] = Guid.NewGuid()); } });
+            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 12; foreach (var i in o["items"]) { i["id"] = Guid.NewGuid(); i["modifiers"]?.ToList().ForEach(m => { m["id"] = Guid.NewGuid(); m["isSeparate"] = true; }); } });
             var (orderId, itemId) = await HotBorscht(12);
 
             Assert.Equal(HttpStatusCode.OK, (await _plugin.Post("api/bump/item", new { orderId, itemId, screenCode = "HOT" })).StatusCode);
+            // The sour cream is a separate modifier cooked on HOT too: it moves on with its dish.
+            Assert.Equal(Data.Kitchen.KitchenOrderItemProcessingStatus.Processing1, _plugin.Host.FindKitchenOrderByOrderId(kitchenOrder.BaseOrderId).Items[0].Modifiers[0].ProcessingStatus);
             PluginFixture.WaitUntil(() => _plugin.Host.FindKitchenOrderByOrderId(kitchenOrder.BaseOrderId).Items[0].ProcessingStatus == Data.Kitchen.KitchenOrderItemProcessingStatus.Processing1, "dish cooking");
             await _plugin.WaitForScreen("HOT", s => (string)PluginFixture.Order(s, 12)["items"][0]["kitchenStatusName"] == "Processing1");
 
