@@ -1,9 +1,8 @@
 using Newtonsoft.Json;
-using Brarovo.Front.Api.DigitalSignage.Infrastructure.Log;
 using System;
 using System.IO;
 
-namespace Brarovo.Front.Api.DigitalSignage.Settings
+namespace Brarovo.Front.Api.WebKDS.Settings
 {
     public class AppSettingsProvider
     {
