@@ -18,8 +18,9 @@ namespace Brarovo.Front.Api.WebKDS.Helpers
         }
 
         /// <summary>
-        /// Null when the modifier is hidden at its default amount. With relative display on, the
-        /// difference from the default with its sign ("+1", "-1"); otherwise the amount itself.
+        /// Empty when the modifier is hidden at its default amount (null would make the caller fall
+        /// back to the plain amount). With relative display on, the difference from the default
+        /// with its sign ("+1", "-1"); otherwise the amount itself.
         /// </summary>
         public static string CalculateModifierAmountString(
             decimal amount,
@@ -30,7 +31,7 @@ namespace Brarovo.Front.Api.WebKDS.Helpers
             bool showDeltaAmount)
         {
             if (hideIfDefaultAmount && amount == defaultAmount)
-                return null;
+                return string.Empty;
 
             if (showDeltaAmount && amount != defaultAmount)
             {

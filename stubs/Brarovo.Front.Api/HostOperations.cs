@@ -121,6 +121,7 @@ namespace Brarovo.Front.Api
                         row = new HostKitchenItem { Id = Guid.NewGuid(), BaseOrderItemId = item.Id, PrintTime = now };
                         kitchenOrder.Items.Add(row);
                     }
+                    item.Kitchen = OwnSection(item.Kitchen);
                     row.Product = item.Product;
                     row.Size = item.Size;
                     row.Amount = item.Amount;
@@ -137,6 +138,7 @@ namespace Brarovo.Front.Api
                             modifierRow = new HostKitchenModifier { Id = Guid.NewGuid(), BaseOrderModifierId = modifier.Id, PrintTime = now, ProcessingStatus = row.ProcessingStatus };
                             row.Modifiers.Add(modifierRow);
                         }
+                        modifier.Kitchen = OwnSection(modifier.Kitchen);
                         modifierRow.Product = modifier.Product;
                         modifierRow.Amount = modifier.Amount;
                         modifierRow.AmountIndependentOfParentAmount = modifier.AmountIndependentOfParentAmount;
@@ -158,6 +160,10 @@ namespace Brarovo.Front.Api
             _notifications.RaiseKitchenOrderChanged(kitchenOrder, eventType);
             return kitchenOrder;
         }
+
+        /// <summary>As in the host, an order's kitchen is the host's own section with that id.</summary>
+        private HostSection OwnSection(HostSection section) =>
+            section == null ? null : Sections.FirstOrDefault(s => s.Id == section.Id) ?? section;
 
         public HostKitchenOrder FindKitchenOrderByOrderId(Guid orderId)
         {

@@ -31,6 +31,8 @@ namespace Brarovo.Front.ExampleHost
             "  press <n>            press plug-ins menu button n\n" +
             "  cloud <file.json>    give the cloud a new terminal configuration and push it\n" +
             "  cloud off|on         cut or restore the host's connection to the cloud\n" +
+            "  culture <name>       change the host's data and UI culture, e.g. en-US\n" +
+            "  section <id> <name>  rename a host section (kitchen) and tell the plug-in\n" +
             "  quit                 stop the plug-in and exit";
 
         /// <summary>
@@ -154,6 +156,19 @@ namespace Brarovo.Front.ExampleHost
                     else
                         cloud.Push(File.ReadAllText(argument));
                     Console.WriteLine("Cloud " + (cloud.Online ? "online" : "offline") + ", configuration revision " + cloud.Revision);
+                    break;
+                case "culture":
+                    var culture = System.Globalization.CultureInfo.GetCultureInfo(argument);
+                    host.TerminalSettings.Culture = host.TerminalSettings.UICulture = culture;
+                    PluginContext.Notifications.RaiseCurrentCultureChanged(culture, culture);
+                    Console.WriteLine("Culture " + culture.Name);
+                    break;
+                case "section":
+                    var words = argument.Split(new[] { ' ' }, 2);
+                    var section = host.Sections.First(s => s.Id == Guid.Parse(words[0]));
+                    section.Name = words[1].Trim();
+                    PluginContext.Notifications.RaiseRestaurantSectionChanged(section);
+                    Console.WriteLine($"Section {section.Id}: {section.Name}");
                     break;
                 default:
                     Console.WriteLine(Help);

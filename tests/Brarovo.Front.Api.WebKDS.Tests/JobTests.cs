@@ -332,6 +332,13 @@ namespace Brarovo.Front.Api.WebKDS.Tests
             PluginContext.Notifications.RaiseCurrentCultureChanged(CultureInfo.GetCultureInfo("ru-RU"), CultureInfo.GetCultureInfo("en-US"));
             Assert.Equal("en-US", PluginLocalResources.Culture.Name);
             PluginContext.Notifications.RaiseCurrentCultureChanged(CultureInfo.GetCultureInfo("ru-RU"), CultureInfo.GetCultureInfo("ru-RU"));
+
+            var section = _plugin.Host.Sections[0];
+            section.Name = "Grill";
+            PluginContext.Notifications.RaiseRestaurantSectionChanged(section);
+            await _plugin.WaitForScreen("HOT", s => (string)PluginFixture.Order(s, 20)["items"][0]["kitchenName"] == "Grill");
+            section.Name = "Hot kitchen";
+            PluginContext.Notifications.RaiseRestaurantSectionChanged(section);
         }
 
         [Fact]

@@ -76,10 +76,40 @@ namespace Brarovo.Front.Api.Host
         public OrderServiceTypes OrderServiceType { get; set; }
     }
 
+    /// <summary>A modifier a dish's group offers, with its default amount.</summary>
+    public class HostChildModifier : IFixedChildModifier
+    {
+        public HostProduct Product { get; set; }
+        public decimal DefaultAmount { get; set; }
+        public bool HideIfDefaultAmount { get; set; }
+        public bool AmountIndependentOfParentAmount { get; set; }
+        IProduct IFixedChildModifier.Product => Product;
+    }
+
+    /// <summary>A modifier group a dish offers.</summary>
+    public class HostGroupModifier : IFixedGroupModifier
+    {
+        public HostProduct ProductGroup { get; set; }
+        public List<HostChildModifier> Items { get; set; } = new List<HostChildModifier>();
+        IProductGroup IFixedGroupModifier.ProductGroup => ProductGroup;
+        IEnumerable<IFixedChildModifier> IFixedGroupModifier.Items => Items;
+    }
+
+    /// <summary>A modifier a dish offers outside any group.</summary>
+    public class HostSimpleModifier : IFixedSimpleModifier
+    {
+        public HostProduct Product { get; set; }
+        public decimal DefaultAmount { get; set; }
+        public bool AmountIndependentOfParentAmount { get; set; }
+        IProduct IFixedSimpleModifier.Product => Product;
+    }
+
     public class HostModifier : IOrderModifierItem
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public HostProduct Product { get; set; }
+        /// <summary>The group the modifier was chosen from; null for a simple modifier.</summary>
+        public HostProduct ProductGroup { get; set; }
         public decimal Amount { get; set; } = 1;
         public bool AmountIndependentOfParentAmount { get; set; }
         public bool Deleted { get; set; }
@@ -88,7 +118,7 @@ namespace Brarovo.Front.Api.Host
         /// <summary>The section that cooks the modifier; null for the dish's own section.</summary>
         public HostSection Kitchen { get; set; }
         IProduct IOrderModifierItem.Product => Product;
-        IProductGroup IOrderModifierItem.ProductGroup => null;
+        IProductGroup IOrderModifierItem.ProductGroup => ProductGroup;
         IRestaurantSection IOrderModifierItem.Kitchen => Kitchen;
         IDeletionMethod IOrderModifierItem.DeletionMethod => null;
     }
@@ -105,6 +135,9 @@ namespace Brarovo.Front.Api.Host
         public string GuestName { get; set; }
         public bool Deleted { get; set; }
         public List<HostModifier> Modifiers { get; set; } = new List<HostModifier>();
+        /// <summary>The modifier groups and simple modifiers the dish offers.</summary>
+        public List<HostGroupModifier> GroupModifiers { get; set; } = new List<HostGroupModifier>();
+        public List<HostSimpleModifier> SimpleModifiers { get; set; } = new List<HostSimpleModifier>();
 
         private HostGuest _guest;
         IGuest IOrderRootItem.Guest => _guest ?? (_guest = new HostGuest { Name = GuestName });
@@ -113,8 +146,8 @@ namespace Brarovo.Front.Api.Host
         IProductSize IOrderProductItem.Size => Size;
         IRestaurantSection IOrderProductItem.Kitchen => Kitchen;
         IReadOnlyCollection<IOrderModifierItem> IOrderProductItem.AssignedModifiers => Modifiers;
-        IReadOnlyCollection<IFixedGroupModifier> IOrderProductItem.AvailableGroupModifiers => Array.Empty<IFixedGroupModifier>();
-        IReadOnlyList<IFixedSimpleModifier> IOrderProductItem.AvailableSimpleModifiers => Array.Empty<IFixedSimpleModifier>();
+        IReadOnlyCollection<IFixedGroupModifier> IOrderProductItem.AvailableGroupModifiers => GroupModifiers;
+        IReadOnlyList<IFixedSimpleModifier> IOrderProductItem.AvailableSimpleModifiers => SimpleModifiers;
     }
 
     public class HostOrder : IOrder

@@ -70,6 +70,30 @@ namespace Brarovo.Front.Api.WebKDS.Tests.Services
         }
 
         [Fact]
+        public async Task GroupDefaultsHideAmountsAtTheDefaultAndShowRemovedOnesDeleted()
+        {
+            _plugin.NewOrder(103, sample: "order3.json");
+
+            var steak = Item(PluginFixture.Order(await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, 103) != null), 103), "Steak");
+            Assert.Equal("", (string)Modifier(steak, "Pepper sauce")["amountText"]);
+            Assert.Equal("2×", (string)Modifier(steak, "Fries")["amountText"]);
+            Assert.True((bool)Modifier(steak, "Herb butter")["deleted"]);
+
+            var section = _plugin.Host.Sections[0];
+            try
+            {
+                _plugin.Host.Restaurant.DisplayRelativeNumberOfModifiers = true;
+                PluginContext.Notifications.RaiseRestaurantSectionChanged(section);
+                await _plugin.WaitForScreen("HOT", s => (string)Modifier(Item(PluginFixture.Order(s, 103), "Steak"), "Fries")["amountText"] == "+1");
+            }
+            finally
+            {
+                _plugin.Host.Restaurant.DisplayRelativeNumberOfModifiers = false;
+                PluginContext.Notifications.RaiseRestaurantSectionChanged(section);
+            }
+        }
+
+        [Fact]
         public async Task DishStatusesFlagsAndTheWaitForSeparateModifiers()
         {
             var order = _plugin.NewOrder(102, o =>
