@@ -16,6 +16,7 @@ using Brarovo.Front.Api.WebKDS.Storage;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Brarovo.Front.Api.WebKDS.Tests.Services.ServiceTestSupport;
 
 namespace Brarovo.Front.Api.WebKDS.Tests
 {
@@ -148,14 +149,26 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         {
             var events = new ConcurrentQueue<string>();
             var hub = await Connect(events);
+            var shown = _plugin.NewOrder(81);
+            await _plugin.WaitForScreen("BAR", s => PluginFixture.Order(s, 81) != null);
 
             var response = await _plugin.Post("api/screen-settings/BAR/toggle-active", new { active = false });
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.False(_plugin.Get<ScreenActivityService>().IsScreenActive("BAR"));
+            Assert.False(new ScreenActivityService(_plugin.Get<KdsSqliteStorage>(), null, null).IsScreenActive("BAR"));
+            Assert.Contains("\"ScreenCode\":\"BAR\",\"Active\":false", File.ReadAllLines(_plugin.Cloud.ActivityPath).Last());
             PluginFixture.WaitUntil(() => events.Contains("activity:HOT=True,BAR=False"), "activity pushed");
+
+            // While off, the screen refreshes only the orders it shows.
+            _plugin.NewOrder(82);
+            await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, 82) != null);
+            _plugin.ChangeOrder(shown, o => o.Items[1].Amount = 3);
+            var bar = await _plugin.WaitForScreen("BAR", s => (string)Item(PluginFixture.Order(s, 81), "Lemonade")["amountText"] == "3×");
+            Assert.Null(PluginFixture.Order(bar, 82));
+
             await _plugin.Post("api/screen-settings/BAR/toggle-active", new { active = true });
-            Assert.True(_plugin.Get<ScreenActivityService>().IsScreenActive("BAR"));
+            // Switched on again, the screen catches up with what it missed.
+            await _plugin.WaitForScreen("BAR", s => PluginFixture.Order(s, 82) != null);
             await hub.DisposeAsync();
         }
 

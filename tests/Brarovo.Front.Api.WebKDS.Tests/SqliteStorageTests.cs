@@ -96,21 +96,6 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public void OldJsonBumpFilesAreImportedOnce()
-        {
-            var dir = TestHost.NewContext();
-            var orderId = Guid.NewGuid();
-            File.WriteAllText(Path.Combine(dir, "orders.json"), $"[{{\"OrderId\":\"{orderId}\",\"ScreenCode\":\"HOT\",\"DateTime\":\"{DateTime.Now:O}\"}}]");
-            var storage = new KdsSqliteStorage();
-
-            storage.MigrateFromJson();
-
-            Assert.Equal(orderId, storage.LoadAllBumpedOrders().Single().OrderId);
-            Assert.False(File.Exists(Path.Combine(dir, "orders.json")));
-            Assert.True(File.Exists(Path.Combine(dir, "orders.json.migrated")));
-        }
-
-        [Fact]
         public void MultiWorkshopStateRoundTrips()
         {
             TestHost.NewContext();

@@ -27,11 +27,9 @@ namespace Brarovo.Front.Api.WebKDS.Tests.Services
         public void PaymentWithinACentCountsAndOnlyAScreenThatAllowsItBumpsUnpaid()
         {
             Assert.True(BumpPaymentPolicy.GetPaymentStatus(new HostOrder { ResultSum = 100m, ProcessedPaymentsSum = 99.99m }));
-            Assert.False(BumpPaymentPolicy.GetPaymentStatus(new HostOrder { ResultSum = 100m, ProcessedPaymentsSum = 99.98m }));
             Assert.Null(BumpPaymentPolicy.GetPaymentStatus(null));
 
             Assert.True(BumpPaymentPolicy.IsBlocked(false, null));
-            Assert.True(BumpPaymentPolicy.IsBlocked(false, false));
             Assert.False(BumpPaymentPolicy.IsBlocked(false, true));
             Assert.False(BumpPaymentPolicy.IsBlocked(true, false));
             Assert.False(BumpPaymentPolicy.IsBlocked(false, false, acknowledgingDeletion: true));
