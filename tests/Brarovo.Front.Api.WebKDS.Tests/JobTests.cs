@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         {
             var screen = await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, number) != null);
             var order = PluginFixture.Order(screen, number);
-            return ((string)order["id"], (string)order["items"].First(i => (string)i["name"] == "Borscht")["id"]);
+            return ((string)order["id"], (string)Item(order, "Borscht")["id"]);
         }
 
         [Fact]
@@ -212,7 +212,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         [Fact]
         public async Task Job12_BumpsMoveDishesOrdersAndCoursesInTheHost()
         {
-            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 12; foreach (var i in o["items"]) { i["id"] = Guid.NewGuid(); i["modifiers"]?.ToList().ForEach(m => { m["id"] = Guid.NewGuid(); m["isSeparate"] = true; }); } });
+            var kitchenOrder = _plugin.NewOrder(12, o => o["items"][0]["modifiers"][0]["isSeparate"] = true);
             var (orderId, itemId) = await HotBorscht(12);
 
             Assert.Equal(HttpStatusCode.OK, (await _plugin.Post("api/bump/item", new { orderId, itemId, screenCode = "HOT" })).StatusCode);
@@ -246,7 +246,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         [Fact]
         public async Task Job13_UndoSetsTheDishBack()
         {
-            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 13; foreach (var i in o["items"]) i["id"] = Guid.NewGuid(); });
+            var kitchenOrder = _plugin.NewOrder(13);
             var (orderId, itemId) = await HotBorscht(13);
             await _plugin.Post("api/bump/item", new { orderId, itemId, screenCode = "HOT" });
             await _plugin.WaitForScreen("HOT", s => (string)PluginFixture.Order(s, 13)["items"][0]["kitchenStatusName"] == "Processing1");
@@ -260,7 +260,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         [Fact]
         public async Task Job14_ASignedInCooksCredentialsGoWithTheBumps()
         {
-            _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 14; foreach (var i in o["items"]) i["id"] = Guid.NewGuid(); });
+            _plugin.NewOrder(14);
             var (orderId, itemId) = await HotBorscht(14);
             using (var waiter = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = _plugin.Http.BaseAddress })
             {
@@ -339,7 +339,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
             _plugin.AddOrder("order2.json", o => o["processedPaymentsSum"] = 900);
             await _plugin.WaitForScreen("BAR", s => (bool)PluginFixture.Order(s, 2)["isPaid"]);
 
-            _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 20; o["deliveryStatus"] = DeliveryStatus.PickedUp.ToString(); o["clientName"] = "Maria"; foreach (var i in o["items"]) i["id"] = Guid.NewGuid(); });
+            _plugin.NewOrder(20, o => { o["deliveryStatus"] = DeliveryStatus.PickedUp.ToString(); o["clientName"] = "Maria"; });
             await _plugin.WaitForScreen("HOT", s => (string)PluginFixture.Order(s, 20)?["clientName"] == "Maria");
 
             PluginContext.Notifications.RaiseCurrentCultureChanged(CultureInfo.GetCultureInfo("ru-RU"), CultureInfo.GetCultureInfo("en-US"));
@@ -358,7 +358,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         public async Task Job21_TimersKeepIndicatorsAndStorage()
         {
             _plugin.Cloud.Push(NextConfiguration(c => ((JArray)c["roles"][0]["properties"]).Add(new JObject { ["code"] = "showCookIndicators", ["value"] = true })));
-            var kitchenOrder = _plugin.AddOrder("order1.json", o => { o["id"] = Guid.NewGuid(); o["number"] = 21; foreach (var i in o["items"]) i["id"] = Guid.NewGuid(); });
+            var kitchenOrder = _plugin.NewOrder(21);
             var before = await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, 21) != null && s["indicators"]?.Type == JTokenType.Object);
             var inProgress = (int)before["indicators"]["inProgress"];
 
