@@ -1203,7 +1203,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
             var resultOrderItem = new KitchenOrderItem(kitchenItem?.Id ?? Guid.Empty, name.Trim(), status, $"{orderItemProduct.Id}", FormatItemAmount(orderItemProduct.Amount), size, isSeparate: false)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name,
+                KitchenName = orderItemProduct.Kitchen?.Name,
                 KitchenId = kitchenItem?.Kitchen?.Id ?? orderItemProduct.Kitchen?.Id
             };
 
@@ -1288,7 +1288,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
             var resultOrderItem = new KitchenOrderItem(kitchenItem?.Id ?? Guid.Empty, name.Trim(), status, $"{orderItemProduct.Id}", FormatItemAmount(orderItemProduct.PrimaryComponent.Amount), size, isSeparate: false)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name,
+                KitchenName = orderItemProduct.Kitchen?.Name,
                 KitchenId = kitchenItem?.Kitchen?.Id ?? orderItemProduct.Kitchen?.Id
             };
 

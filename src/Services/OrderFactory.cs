@@ -1444,8 +1444,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
             if (currencySettings == null)
                 throw new ArgumentNullException(nameof(currencySettings));
 
-            // Product and Kitchen of the order item are dereferenced directly, so both must be
-            // set.
+            // Product of the order item is dereferenced directly, so it must be set; Kitchen may
+            // be null.
             var productName = string.IsNullOrWhiteSpace(orderItemProduct.Product.KitchenName)
                 ? orderItemProduct.Product.Name
                 : orderItemProduct.Product.KitchenName;
@@ -1469,7 +1469,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 deleted: false)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name
+                KitchenName = orderItemProduct.Kitchen?.Name
             };
 
             // The kitchen item's station is preferred over the order item's station.
@@ -1573,8 +1573,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
             if (currencySettings == null)
                 throw new ArgumentNullException(nameof(currencySettings));
 
-            // PrimaryComponent and its product, and the item's Kitchen, are dereferenced directly,
-            // so they must be set.
+            // PrimaryComponent and its product are dereferenced directly, so they must be set; the
+            // item's Kitchen may be null.
             var productName = string.IsNullOrWhiteSpace(orderItemProduct.PrimaryComponent.Product.KitchenName)
                 ? orderItemProduct.PrimaryComponent.Product.Name
                 : orderItemProduct.PrimaryComponent.Product.KitchenName;
@@ -1596,7 +1596,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 deleted: false)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name
+                KitchenName = orderItemProduct.Kitchen?.Name
             };
 
             result.KitchenId = (kitchenItem?.Kitchen?.Id) ?? orderItemProduct.Kitchen?.Id;

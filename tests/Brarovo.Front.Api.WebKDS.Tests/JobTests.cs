@@ -207,6 +207,10 @@ namespace Brarovo.Front.Api.WebKDS.Tests
             Assert.Contains("Borscht", hotItems);
             Assert.DoesNotContain("Lemonade", hotItems);
             Assert.Equal(new[] { "Lemonade" }, PluginFixture.Order(bar, 1)["items"].Select(i => (string)i["name"]));
+
+            // A dish with no kitchen is shown nowhere, and its order still is.
+            _plugin.NewOrder(111, o => ((JObject)o["items"][1]).Remove("kitchen"));
+            await _plugin.WaitForScreen("HOT", s => PluginFixture.Order(s, 111) != null);
         }
 
         [Fact]

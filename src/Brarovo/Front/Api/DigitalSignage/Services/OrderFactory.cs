@@ -885,7 +885,7 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 sizeName)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name,
+                KitchenName = orderItemProduct.Kitchen?.Name,
                 KitchenId = kitchenItem?.Kitchen?.Id ?? orderItemProduct.Kitchen?.Id
             };
             if (kitchenItem != null)
@@ -967,7 +967,8 @@ namespace Brarovo.Front.Api.DigitalSignage.Services
                 sizeName)
             {
                 SourceCookingItem = kitchenItem,
-                KitchenName = orderItemProduct.Kitchen.Name
+                KitchenName = orderItemProduct.Kitchen?.Name,
+                KitchenId = kitchenItem?.Kitchen?.Id ?? orderItemProduct.Kitchen?.Id
             };
             if (kitchenItem != null)
             {
