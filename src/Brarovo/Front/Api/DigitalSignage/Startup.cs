@@ -73,9 +73,9 @@ namespace Brarovo.Front.Api.DigitalSignage
             services.AddSingleton(WebKDSPlugin.CertificateManagerInstance);
 
             var appSettingsSection = configuration.GetSection("AppSettings");
-            // Get returns null when the configuration has no AppSettings section, and that null is
-            // what gets registered.
-            var appSettings = appSettingsSection.Get<AppSettings>();
+            // Get returns null when the configuration has no AppSettings section, so default
+            // settings are registered instead.
+            var appSettings = appSettingsSection.Get<AppSettings>() ?? new AppSettings();
             services.AddSingleton(appSettings);
             services.AddSingleton<AppSettingsProvider>();
 
