@@ -133,6 +133,15 @@ namespace Brarovo.Front.Api.WebKDS.Converters
                     return KitchenOrderProcessingStatus.Processing4;
                 case "PROCESSED":
                     return KitchenOrderProcessingStatus.Processed;
+                // V9Preview6 legacy names
+                case "NEW":
+                    return KitchenOrderProcessingStatus.Idle;
+                case "COOKINGSTARTED":
+                    return KitchenOrderProcessingStatus.Processing1;
+                case "COOKINGCOMPLETED":
+                    return KitchenOrderProcessingStatus.Processing4;
+                case "PACKED":
+                    return KitchenOrderProcessingStatus.Processed;
                 default:
                     // Unknown names throw a serialization error instead of defaulting, so a bad
                     // payload fails the whole deserialization.
