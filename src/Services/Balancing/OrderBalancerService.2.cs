@@ -154,7 +154,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Balancing
                         var newAssignments = BalanceItems(newItems, balanceData, packedStatusOnCookingEnabled);
                         if (newAssignments.Count > 0)
                         {
-                            existing.Assignments.AddRange(newAssignments);
+                            existing.Assignments = existing.Assignments.Concat(newAssignments).ToList();
                             changed = true;
                             LogAssignments(kitchenOrderId, newAssignments, "New items balanced (rebalance)");
                         }

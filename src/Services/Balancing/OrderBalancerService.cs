@@ -138,7 +138,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Balancing
                         var newAssignments = BalanceItems(newItems, balanceData, packedStatusOnCookingEnabled, preferredQueueByType);
                         if (newAssignments.Count > 0)
                         {
-                            result.Assignments.AddRange(newAssignments);
+                            result.Assignments = result.Assignments.Concat(newAssignments).ToList();
                             anyChanged = true;
                             LogAssignments(kitchenOrderId, newAssignments, "New items balanced (rebalance)");
                         }
