@@ -249,8 +249,14 @@ namespace Brarovo.Front.Api.WebKDS.Services
             }
             catch (Exception ex)
             {
-                // Every exception is logged and swallowed here, including permission errors, so
-                // none reaches the rethrow filter in BumpOrder.
+                // Permission errors go back to BumpOrder so the caller can report them, after this
+                // screen is refreshed. Any other exception is logged and swallowed here.
+                if (ex is PermissionDeniedException)
+                {
+                    _screenUpdateService.UpdateScreen("BumpOrderIndependent", kitchenOrder.Id, screenCode);
+                    throw;
+                }
+
                 PluginContext.Log.Error($"BumpOrderIndependent: Error changing order {kitchenOrder.Number} status: {ex.Message}", ex);
             }
             finally

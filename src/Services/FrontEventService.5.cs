@@ -22,7 +22,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
             foreach (var groupByStatus in itemsToUpdate.GroupBy(kvp => kvp.Value).ToDictionary(g => g.Key, g => g.Select(x => x.Key).ToList()))
             {
                 // Each status group fails on its own: the error is logged, the next group still
-                // runs, and a group may end up only partly applied.
+                // runs, and a group may end up only partly applied. A permission error goes to the
+                // caller instead.
                 try
                 {
                     var items = groupByStatus.Value;
@@ -54,6 +55,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 }
                 catch (Exception ex)
                 {
+                    if (ex is Exceptions.PermissionDeniedException)
+                        throw;
                     PluginContext.Log.Error($"Bump item ERROR! {string.Join(", ", groupByStatus.Value.Select(x => x.Id))} {kitchenOrder.Number}, message: {ex.Message}");
                 }
             }
@@ -73,6 +76,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 }
                 catch (Exception ex)
                 {
+                    if (ex is Exceptions.PermissionDeniedException)
+                        throw;
                     PluginContext.Log.Error($"Bump modifiers ERROR! {string.Join(", ", groupByStatus.Value.Select(x => x.Id))} {kitchenOrder.Number}, message: {ex.Message}");
                 }
             }

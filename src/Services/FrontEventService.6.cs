@@ -206,6 +206,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                         }
                         catch (Exception e)
                         {
+                            if (e is PermissionDeniedException)
+                                throw;
                             PluginContext.Log.Error($"Bump course items ERROR! {string.Join(", ", bump.Value.Select(x => x.Id))} {kitchenOrder.Number}, message: {e.Message}");
                         }
                     }
@@ -233,6 +235,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                         }
                         catch (Exception e)
                         {
+                            if (e is PermissionDeniedException)
+                                throw;
                             PluginContext.Log.Error($"Bump course modifiers ERROR! {string.Join(", ", bump.Value.Select(x => x.Id))} {kitchenOrder.Number}, message: {e.Message}");
                         }
                     }

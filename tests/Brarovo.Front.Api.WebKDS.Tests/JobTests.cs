@@ -264,7 +264,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         [Fact]
         public async Task Job14_ASignedInCooksCredentialsGoWithTheBumps()
         {
-            _plugin.NewOrder(14);
+            var kitchenOrder = _plugin.NewOrder(14);
             var (orderId, itemId) = await HotBorscht(14);
             using (var waiter = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = _plugin.Http.BaseAddress })
             {
@@ -275,6 +275,10 @@ namespace Brarovo.Front.Api.WebKDS.Tests
                 var bump = await _plugin.Post("api/bump/item", new { orderId, itemId, screenCode = "HOT" }, waiter);
 
                 Assert.Equal(HttpStatusCode.Forbidden, bump.StatusCode);
+                // Bumping the whole order or course is refused the same way, and the dish stays.
+                Assert.Equal(HttpStatusCode.Forbidden, (await _plugin.Post("api/bump/order", new { orderId, screenCode = "HOT" }, waiter)).StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, (await _plugin.Post("api/bump/course", new { orderId, courseNumber = 1, screenCode = "HOT" }, waiter)).StatusCode);
+                Assert.Equal(Data.Kitchen.KitchenOrderItemProcessingStatus.Idle, _plugin.Host.FindKitchenOrderByOrderId(kitchenOrder.BaseOrderId).Items[0].ProcessingStatus);
             }
         }
 
