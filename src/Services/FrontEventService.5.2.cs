@@ -301,8 +301,9 @@ public partial class FrontEventService
             if (!changesByTargetStatus.Any() && !modifiersByTargetStatus.Any())
             {
                 // Everything was filtered out, for example all targets were Cancelled or already
-                // in place, so success is returned without refreshing the screen.
+                // in place, so the screen is refreshed and success is returned.
                 PluginContext.Log.Warn($"[UNDO] No items or modifiers to update for order #{order.Number} after filtering");
+                _screenUpdateService.UpdateScreen("UndoAction", order.Id, request.ScreenCode);
                 return new UndoResponse
                 {
                     OrderId = request.OrderId,
