@@ -352,6 +352,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 if (!itemsWithStatuses.Any() && !modifiersWithStatuses.Any())
                 {
                     PluginContext.Log.Warn($"[UNDO] No items or modifiers to update for order #{order.Number} after filtering");
+                    _screenUpdateService.UpdateScreen("UndoAction", order.Id, request.ScreenCode);
+                    UpdateAffectedScreens(order.Id, affectedScreenCodes);
                     return new UndoResponse
                     {
                         OrderId = request.OrderId,
