@@ -258,7 +258,9 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 // resumed, because ResumeAction would reject them as stale.
                 if (order != null && !action.Effects.Any(e => e.ItemKey != null && (!_state.Items.TryGetValue(e.ItemKey, out var item) || item.Generation != e.Generation || item.Invalidated)))
                 {
-                    ResumeAction(order, action, null);
+                    // An action that can no longer be resumed falls back to ordinary undo.
+                    try { ResumeAction(order, action, null); }
+                    catch (MultiWorkshopException e) when (e.Message == "MULTI_WORKSHOP_STALE_ACTION") { action.UseOrdinaryUndo = true; Save(); }
                     _changedOrders.Add(action.OrderId);
                 }
             }
