@@ -157,6 +157,10 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 return withWriteOff;
             }
 
+            // Снимок уже отменённого заказа: признак списания был вычислен при самой отмене
+            if (cachedOrder.KitchenStatus == KDSOrderKitchenStatus.Cancelled)
+                return cachedOrder.WithWriteOff == true;
+
             // Собираем GUID'ы позиций, которые были удалены ДО полной отмены заказа
             var previouslyDeletedItemGuids = new HashSet<string>(
                 cachedOrder.Items
@@ -302,8 +306,14 @@ namespace Brarovo.Front.Api.WebKDS.Services
                         // component gives 0, so modifier amounts are shown undivided.
                         var parentAmount = compoundItem.PrimaryComponent?.Amount ?? 0m;
                         var modifiers = CreateModifierKitchenOrderItemsFromRemote(
-                            compoundItem.CommonModifiers,
-                            compoundItem.ZeroAmountCommonModifiersData,
+                            (compoundItem.CommonModifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>())
+                                .Concat(compoundItem.PrimaryComponent?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>())
+                                .Concat(compoundItem.SecondaryComponent?.Modifiers ?? Enumerable.Empty<IKitchenOrderModifierItem>())
+                                .ToList(),
+                            (compoundItem.ZeroAmountCommonModifiersData ?? Enumerable.Empty<IKitchenOrderZeroAmountModifierData>())
+                                .Concat(compoundItem.PrimaryComponent?.ZeroAmountModifiersData ?? Enumerable.Empty<IKitchenOrderZeroAmountModifierData>())
+                                .Concat(compoundItem.SecondaryComponent?.ZeroAmountModifiersData ?? Enumerable.Empty<IKitchenOrderZeroAmountModifierData>())
+                                .ToList(),
                             parentAmount,
                             compoundItem.Kitchen?.Id,
                             screen,
