@@ -190,12 +190,13 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     return allNewlyDeletedAreWriteOff;
                 }
 
-                // Every deleted item was already deleted before this build, so the order-level
-                // deletion alone does not count as a write-off.
+                // Every deleted item was already deleted before this build, so the previous
+                // build's order-level result is kept.
+                var previousWithWriteOff = cachedOrder.WithWriteOff == true;
                 PluginContext.Log.Info(
                     $"[WithWriteOff] Order #{order.Number}: status=Deleted, " +
-                    $"all {deletedItems.Count} items were previously deleted individually, withWriteOff=false");
-                return false;
+                    $"all {deletedItems.Count} items were previously deleted, withWriteOff={previousWithWriteOff}");
+                return previousWithWriteOff;
             }
 
             // Without a cache, every deleted item must carry a non-zero write-off type.
