@@ -51,7 +51,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 PluginContext.Log.Info($"{method} LogPerf:cpu NextValue: {cpuCounter.NextValue()}");
                 // TotalPhys is in bytes and is divided down to megabytes, e.g. 8589934592 / 1024 /
                 // 1024 = 8192Mb; the free RAM counter already reports megabytes.
-                PluginContext.Log.Info($"{method} LogPerf:CPU {cpuCounter} / webkdsScreenProcess:{process.WorkingSet64} / totalRAM:{ramTotal/1024/1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
+                PluginContext.Log.Info($"{method} LogPerf:CPU {cpuCounter.NextValue()} / webkdsScreenProcess:{process.WorkingSet64} / totalRAM:{ramTotal/1024/1024}Mb / freeRAM:{ramCounter.NextValue()}Mb");
             }
             catch (Exception e)
             {
