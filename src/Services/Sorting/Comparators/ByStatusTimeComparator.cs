@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
                 Name = "Status order",
                 Type = "sortable-list",
                 Options = StatusOrderOptions.Select(s => new SortModeParamOption { Value = s, Name = s }).ToList(),
-                DefaultValue = StatusOrderOptions,
+                DefaultValue = DefaultStatusOrderJson,
                 Required = true
             }
         };
