@@ -172,7 +172,7 @@ namespace Brarovo.Front.Api.WebKDS
                 routes.MapHub<WebKDSScreenHub>("/api/hubs/WebKDSScreen",
                     conf =>
                     {
-                        var options = new HttpConnectionDispatcherOptions();
+                        var options = conf;
                         options.ApplicationMaxBufferSize = long.MaxValue;
                         options.TransportMaxBufferSize = long.MaxValue;
                     });

@@ -121,11 +121,9 @@ namespace Brarovo.Front.Api.WebKDS
 
             app.UseSignalR(routes =>
             {
-                // The options object built here is never assigned to conf, so the buffer sizes
-                // below have no effect on the hub.
                 routes.MapHub<WebKDSScreenHub>("/api/hubs/WebKDSScreen", conf =>
                 {
-                    var options = new HttpConnectionDispatcherOptions();
+                    var options = conf;
                     options.ApplicationMaxBufferSize = long.MaxValue;
                     options.TransportMaxBufferSize = long.MaxValue;
                 });

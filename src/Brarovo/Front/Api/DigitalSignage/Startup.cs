@@ -89,13 +89,11 @@ namespace Brarovo.Front.Api.DigitalSignage
             app.UseStaticFiles();
             app.UseSignalR(routes =>
             {
-                // The options object built below is local and never assigned to conf, so the hub
-                // keeps its default buffer limits.
                 routes.MapHub<WebKDSScreenHub>(
                     pattern: "/api/hubs/WebKDSScreen",
                     configureOptions: conf =>
                     {
-                        var hubOptions = new Microsoft.AspNetCore.Http.Connections.HttpConnectionDispatcherOptions();
+                        var hubOptions = conf;
                         hubOptions.ApplicationMaxBufferSize = long.MaxValue;
                         hubOptions.TransportMaxBufferSize = long.MaxValue;
                     });
