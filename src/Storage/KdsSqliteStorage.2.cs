@@ -99,9 +99,13 @@ namespace Brarovo.Front.Api.WebKDS.Storage
 
         private void InitializeDatabase()
         {
-            // A read error yields 0, which never equals SchemaVersion, so an unreadable file takes
-            // the drop-tables path below rather than the delete-file path.
+            // A read error yields -1, and the file is left as it is until the next start.
             int currentVersion = GetUserVersion();
+            if (currentVersion < 0)
+            {
+                PluginContext.Log.Error($"[KdsSqliteStorage] Cannot read user_version of {_dbPath}; leaving the database as it is.");
+                return;
+            }
             // Fast path: the version matches and the CREATE IF NOT EXISTS script runs cleanly, so
             // the existing data is kept and the version needs no rewrite.
             if (currentVersion == SchemaVersion && TryCreateSchema())
@@ -156,7 +160,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
             }
             catch
             {
-                return 0;
+                return -1;
             }
         }
 

@@ -32,8 +32,13 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         private void InitializeDatabase()
         {
             var currentVersion = GetUserVersion();
+            if (currentVersion < 0)
+            {
+                PluginContext.Log.Error($"[KdsSqliteStorage] Cannot read user_version of {_dbPath}; leaving the database as it is.");
+                return;
+            }
 
-            // A fresh or unreadable file reports user_version 0, and no migration case handles 0,
+            // A fresh file reports user_version 0, and no migration case handles 0,
             // so it takes the drop-and-create path below. That path is harmless when the file has
             // no tables. When the version already matches, TryCreateSchema runs on every start and
             // only adds pieces that are missing.
@@ -102,9 +107,9 @@ namespace Brarovo.Front.Api.WebKDS.Storage
             }
             catch
             {
-                // Any read failure is treated as version 0. That sends the file down the recreate
-                // path.
-                return 0;
+                // A read failure is reported as -1, so the caller leaves the file untouched and
+                // the next start tries again.
+                return -1;
             }
         }
 
@@ -121,7 +126,7 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         {
             try
             {
-                // Only 2 and 3 have additive paths. Version 0 (a new or unreadable file), 1, and
+                // Only 2 and 3 have additive paths. Version 0 (a new file), 1, and
                 // any value above SchemaVersion fall to default, and the caller then drops all
                 // tables.
                 switch (fromVersion)
