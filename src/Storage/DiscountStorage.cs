@@ -40,7 +40,10 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         /// </summary>
         public static void AddData(DiscountData item)
         {
-            data.Add(item);
+            lock (lock_obj)
+            {
+                data.Add(item);
+            }
         }
 
         public static void Save()

@@ -41,8 +41,11 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         /// </summary>
         public static void AddData(string item)
         {
-            data.Add(item);
-            Save();
+            lock (lock_obj)
+            {
+                data.Add(item);
+                Save();
+            }
         }
 
         public static string GetData(string item)

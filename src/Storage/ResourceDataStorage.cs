@@ -34,8 +34,11 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         /// </summary>
         public static void AddData(string item)
         {
-            data.Add(item);
-            Save();
+            lock (lock_obj)
+            {
+                data.Add(item);
+                Save();
+            }
         }
 
         /// <summary>
@@ -102,7 +105,10 @@ namespace Brarovo.Front.Api.WebKDS.Storage
         /// </summary>
         public static void AddData(DiscountData item)
         {
-            data.Add(item);
+            lock (lock_obj)
+            {
+                data.Add(item);
+            }
         }
 
         public static void Save()

@@ -38,7 +38,10 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         public static void AddData(DiscountData item)
         {
             // Added records are not persisted until Save.
-            data.Add(item);
+            lock (lock_obj)
+            {
+                data.Add(item);
+            }
         }
 
         public static void Save()

@@ -37,8 +37,11 @@ namespace Brarovo.Front.Api.DigitalSignage.Storage
         {
             // Duplicates are allowed; AddData persists immediately, unlike Remove, which only
             // changes memory.
-            data.Add(item);
-            Save();
+            lock (lock_obj)
+            {
+                data.Add(item);
+                Save();
+            }
         }
 
         public static string GetData(string item)
