@@ -4,7 +4,6 @@ using System.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json;
@@ -172,9 +171,8 @@ namespace Brarovo.Front.Api.WebKDS
                 routes.MapHub<WebKDSScreenHub>("/api/hubs/WebKDSScreen",
                     conf =>
                     {
-                        var options = conf;
-                        options.ApplicationMaxBufferSize = long.MaxValue;
-                        options.TransportMaxBufferSize = long.MaxValue;
+                        conf.ApplicationMaxBufferSize = long.MaxValue;
+                        conf.TransportMaxBufferSize = long.MaxValue;
                     });
             });
             

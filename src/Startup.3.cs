@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
@@ -123,9 +122,8 @@ namespace Brarovo.Front.Api.WebKDS
             {
                 routes.MapHub<WebKDSScreenHub>("/api/hubs/WebKDSScreen", conf =>
                 {
-                    var options = conf;
-                    options.ApplicationMaxBufferSize = long.MaxValue;
-                    options.TransportMaxBufferSize = long.MaxValue;
+                    conf.ApplicationMaxBufferSize = long.MaxValue;
+                    conf.TransportMaxBufferSize = long.MaxValue;
                 });
             });
 

@@ -93,9 +93,8 @@ namespace Brarovo.Front.Api.DigitalSignage
                     pattern: "/api/hubs/WebKDSScreen",
                     configureOptions: conf =>
                     {
-                        var hubOptions = conf;
-                        hubOptions.ApplicationMaxBufferSize = long.MaxValue;
-                        hubOptions.TransportMaxBufferSize = long.MaxValue;
+                        conf.ApplicationMaxBufferSize = long.MaxValue;
+                        conf.TransportMaxBufferSize = long.MaxValue;
                     });
             });
             // The bare "api" path maps to Mex.Get; every other API call must match
