@@ -156,13 +156,13 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
                 if (itemId.HasValue || modifierId.HasValue)
                 {
-                    var sourceItem = _screenUpdateService.CachedOrders.TryGetValue(screenCode, out var itemScreen)
+                    var cachedOrder = _screenUpdateService.CachedOrders.TryGetValue(screenCode, out var itemScreen)
                         ? itemScreen?.Orders?.FirstOrDefault(x => x.Id == orderId)
                         : null;
 
                     if (itemId.HasValue)
                     {
-                        var cachedItem = sourceItem?.Items?.FirstOrDefault(x => x.Id == itemId.Value);
+                        var cachedItem = cachedOrder?.Items?.FirstOrDefault(x => x.Id == itemId.Value);
                         if (cachedItem?.SourceCookingItem?.Deleted == true)
                         {
                             return null;
@@ -171,7 +171,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
                     if (modifierId.HasValue)
                     {
-                        var cachedModifier = sourceItem?.Items?
+                        var cachedModifier = cachedOrder?.Items?
                             .Where(i => i?.Modifiers != null)
                             .SelectMany(i => i.Modifiers)
                             .FirstOrDefault(m => m != null && m.Id == modifierId.Value);
@@ -185,7 +185,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
                             if (sourceModifier == null)
                             {
-                                var sourceKitchenOrder = sourceItem?.SourceKitchenOrder
+                                var sourceKitchenOrder = cachedOrder?.SourceKitchenOrder
                                     ?? PluginContext.Operations.TryGetKitchenOrderById(orderId);
                                 if (sourceKitchenOrder != null)
                                 {
@@ -254,16 +254,16 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     return;
                 }
 
-                var sourceItem = _screenUpdateService.CachedOrders.TryGetValue(screenCode, out var screen)
+                var cachedOrder = _screenUpdateService.CachedOrders.TryGetValue(screenCode, out var screen)
                     ? screen?.Orders?.FirstOrDefault(x => x.Id == orderId)
                     : null;
 
                 // The cached kitchen order is preferred, and a live lookup is used only when the
                 // order is not cached.
-                var kitchenOrder = sourceItem?.SourceKitchenOrder
+                var kitchenOrder = cachedOrder?.SourceKitchenOrder
                     ?? PluginContext.Operations.TryGetKitchenOrderById(orderId);
 
-                PluginContext.Log.Info($"Bump item {itemId} {(kitchenOrder?.Number ?? sourceItem?.Number)} from screen {screenCode}");
+                PluginContext.Log.Info($"Bump item {itemId} {(kitchenOrder?.Number ?? cachedOrder?.Number)} from screen {screenCode}");
 
                 if (kitchenOrder == null)
                 {
@@ -271,11 +271,11 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     return;
                 }
 
-                var cachedItem = sourceItem?.Items?.FirstOrDefault(x => x.Id == itemId);
-                var sourceItem1 = cachedItem?.SourceCookingItem;
+                var cachedItem = cachedOrder?.Items?.FirstOrDefault(x => x.Id == itemId);
+                var sourceCookingItem = cachedItem?.SourceCookingItem;
 
                 // A deleted dish is only recorded and redrawn. Its kitchen status is not changed.
-                if (sourceItem1 != null && sourceItem1.Deleted)
+                if (sourceCookingItem != null && sourceCookingItem.Deleted)
                 {
                     PluginContext.Log.Info($"Deleted OK {kitchenOrder.Number}");
                     _itemBumpStorage.AddData(new BumpItemRecord
@@ -291,35 +291,35 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
                 // A dish that is missing from the cache or already served is skipped without a
                 // record.
-                if (sourceItem1 == null || sourceItem1.ProcessingStatus == KitchenOrderItemProcessingStatus.Served)
+                if (sourceCookingItem == null || sourceCookingItem.ProcessingStatus == KitchenOrderItemProcessingStatus.Served)
                 {
-                    PluginContext.Log.Warn($"Skip bump. Deleted: {sourceItem1?.Deleted ?? cachedItem?.Deleted}. ProcessingStatus:{sourceItem1?.ProcessingStatus}");
+                    PluginContext.Log.Warn($"Skip bump. Deleted: {sourceCookingItem?.Deleted ?? cachedItem?.Deleted}. ProcessingStatus:{sourceCookingItem?.ProcessingStatus}");
                     return;
                 }
 
-                var processingStatus = sourceItem1.ProcessingStatus;
+                var processingStatus = sourceCookingItem.ProcessingStatus;
 
                 var screenSettings = _settingsService.GetCached();
-                var scr = screenSettings?.Screens?.FirstOrDefault(x => x.Code == screenCode)
+                var kdsScreen = screenSettings?.Screens?.FirstOrDefault(x => x.Code == screenCode)
                      ?? screenSettings?.Screens?.FirstOrDefault();
 
                 // Screens with order-status predicates never bump single dishes.
-                if (scr?.HasOrderStatusPredicates == true)
+                if (kdsScreen?.HasOrderStatusPredicates == true)
                 {
                     PluginContext.Log.Info(
                         $"BumpItem: blocked on independent-status screen {screenCode} for item {itemId} (order {kitchenOrder.Number})");
                     return;
                 }
-                var mainItemPredicates = scr?.MainItemPredicates;
+                var mainItemPredicates = kdsScreen?.MainItemPredicates;
                 if (mainItemPredicates != null)
                 {
                     // The web status also depends on whether an estimated cooking start time is
                     // set.
-                    var kitchenStatus = processingStatus.MapToWebKitchenStatusInt(sourceItem1.EstimatedCookingBeginTime.HasValue);
+                    var kitchenStatus = processingStatus.MapToWebKitchenStatusInt(sourceCookingItem.EstimatedCookingBeginTime.HasValue);
                     // The first predicate matching both the dish's production place and its
                     // current web status wins.
                     var predicate = mainItemPredicates.FirstOrDefault(x =>
-                        x.ProductionPlace == sourceItem1.Kitchen?.Id &&
+                        x.ProductionPlace == sourceCookingItem.Kitchen?.Id &&
                         x.ShowStatus == (WebKitchenStatus)kitchenStatus);
                     if (predicate != null)
                     {
@@ -329,15 +329,15 @@ namespace Brarovo.Front.Api.WebKDS.Services
                             // no change written.
                             if (predicate.BumpToStatus != null)
                             {
-                                var st = predicate.BumpToStatus.Value.MapToProcessingStatus();
+                                var targetStatus = predicate.BumpToStatus.Value.MapToProcessingStatus();
                                 PluginContext.Log.Info(
-                                    $"Start bump {sourceItem1.Id} from {kitchenStatus}({processingStatus}) to {st}({predicate.BumpToStatus.Value})");
+                                    $"Start bump {sourceCookingItem.Id} from {kitchenStatus}({processingStatus}) to {targetStatus}({predicate.BumpToStatus.Value})");
 
                                 _opsDispatcher.ChangeItemsStatus(
                                     kitchenOrder,
-                                    new List<IKitchenOrderCookingItem> { sourceItem1 },
+                                    new List<IKitchenOrderCookingItem> { sourceCookingItem },
                                     new List<IKitchenOrderModifierItem>(),
-                                    st,
+                                    targetStatus,
                                     credentials);
 
                                 // The main dish is written before its separate modifiers.
@@ -379,12 +379,12 @@ namespace Brarovo.Front.Api.WebKDS.Services
                                             credentials);
                                     }
                                 }
-                                PluginContext.Log.Info($"Bump order {sourceItem1.Id} finished with predicate setting");
+                                PluginContext.Log.Info($"Bump order {sourceCookingItem.Id} finished with predicate setting");
                             }
                         }
                         catch (Exception e)
                         {
-                            PluginContext.Log.Error($"Bump item ERROR! {sourceItem1.Id} {kitchenOrder.Number}, message: {e.Message}");
+                            PluginContext.Log.Error($"Bump item ERROR! {sourceCookingItem.Id} {kitchenOrder.Number}, message: {e.Message}");
                             // The exception is rethrown so the outer filter decides whether the
                             // caller sees it.
                             throw;
@@ -395,7 +395,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
                     // With no matching predicate the dish keeps its status.
                     PluginContext.Log.Warn($"Predicate is not found for item {kitchenOrder.Number} " +
-                                           $"ProductionPlace: {sourceItem1.Kitchen?.Id} WebKitchenStatus: {(WebKitchenStatus)kitchenStatus}");
+                                           $"ProductionPlace: {sourceCookingItem.Kitchen?.Id} WebKitchenStatus: {(WebKitchenStatus)kitchenStatus}");
                 }
                 else
                 {
