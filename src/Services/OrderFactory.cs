@@ -462,19 +462,19 @@ namespace Brarovo.Front.Api.WebKDS.Services
             if (kitchenItem == null || screen?.MainItemPredicates == null)
                 return;
 
-            var cookingPlaces = screen.MainItemPredicates
+            var placePredicates = screen.MainItemPredicates
                 .Where(x => x.ProductionPlace == kitchenItem.Kitchen?.Id)
                 .ToList();
 
-            if (!cookingPlaces.Any())
+            if (!placePredicates.Any())
                 return;
 
             var kitchenStatus = kitchenItem.ProcessingStatus;
             // The predicate's ShowStatus is compared through an int cast, so it must share
             // numbering with the mapped web status.
-            var KDSOrderKitchenStatus = kitchenStatus.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
+            var webStatus = kitchenStatus.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
             // If several predicates share station and status, the first one wins.
-            var predicate = cookingPlaces.FirstOrDefault(x => (int)x.ShowStatus == KDSOrderKitchenStatus);
+            var predicate = placePredicates.FirstOrDefault(x => (int)x.ShowStatus == webStatus);
 
             if (predicate != null)
             {
@@ -489,7 +489,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 // The item is final when no predicate at the same station shows the bump target
                 // status. Example: the screen shows Processing1 bumping to Processed and nothing
                 // shows Processed, so a bump removes the item from this screen.
-                orderItem.IsFinalState = !cookingPlaces.Any(x =>
+                orderItem.IsFinalState = !placePredicates.Any(x =>
                     x.ProductionPlace == kitchenItem.Kitchen?.Id &&
                     x.ShowStatus == predicate.BumpToStatus);
             }
@@ -607,20 +607,20 @@ namespace Brarovo.Front.Api.WebKDS.Services
                     // non-separate ones follow the dish.
                     if (isSeparate && screen != null && mod.Kitchen != null)
                     {
-                        var cookingPlaces = screen.MainItemPredicates
+                        var placePredicates = screen.MainItemPredicates
                             ?.Where(x => x.ProductionPlace == mod.Kitchen.Id)
                             .ToList();
 
-                        if (cookingPlaces != null && cookingPlaces.Any())
+                        if (placePredicates != null && placePredicates.Any())
                         {
                             var kitchenStatus = mod.ProcessingStatus;
                             var kdsStatus = kitchenStatus.MapToWebKitchenStatusInt(mod.EstimatedCookingBeginTime.HasValue);
-                            var predicate = cookingPlaces.FirstOrDefault(x => (int)x.ShowStatus == kdsStatus);
+                            var predicate = placePredicates.FirstOrDefault(x => (int)x.ShowStatus == kdsStatus);
 
                             if (predicate != null)
                             {
                                 orderItem.IsReadOnly = !predicate.BumpToStatus.HasValue;
-                                orderItem.IsFinalState = !cookingPlaces.Any(x =>
+                                orderItem.IsFinalState = !placePredicates.Any(x =>
                                     x.ProductionPlace == mod.Kitchen.Id &&
                                     x.ShowStatus == predicate.BumpToStatus);
                             }
@@ -1506,19 +1506,19 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 result.IsCookingStarted = kitchenItem.IsCookingStarted;
                 result.Course = MapCourse(kitchenItem.Course, productKey);
 
-                var kitchenStatus2 = kitchenItem.ProcessingStatus;
-                result.CookingStatus = kitchenStatus2.MapToWebKitchenStatus(kitchenItem.EstimatedCookingBeginTime.HasValue);
+                var processingStatus = kitchenItem.ProcessingStatus;
+                result.CookingStatus = processingStatus.MapToWebKitchenStatus(kitchenItem.EstimatedCookingBeginTime.HasValue);
 
                 // Same predicate rules as ApplyScreenPredicatesToItem: a matching status sets the
                 // bump target, no match makes the row read-only, and deleted rows stay editable.
-                var cookingPlaces = screen?.MainItemPredicates
+                var placePredicates = screen?.MainItemPredicates
                     ?.Where(x => x.ProductionPlace == kitchenItem.Kitchen?.Id)
                     .ToList();
 
-                if (cookingPlaces != null && cookingPlaces.Any())
+                if (placePredicates != null && placePredicates.Any())
                 {
-                    var KDSOrderKitchenStatus = kitchenStatus2.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
-                    var predicate = cookingPlaces.FirstOrDefault(x => (int)x.ShowStatus == KDSOrderKitchenStatus);
+                    var webStatus = processingStatus.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
+                    var predicate = placePredicates.FirstOrDefault(x => (int)x.ShowStatus == webStatus);
 
                     if (predicate != null)
                     {
@@ -1527,7 +1527,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                             ? MapBumpTargetKdsStatus(result.BumpToProcessingStatus.Value, packedStatusOnCookingEnabled)
                             : (KDSItemKitchenStatus?)null;
                         result.IsReadOnly = !predicate.BumpToStatus.HasValue;
-                        result.IsFinalState = !cookingPlaces.Any(x =>
+                        result.IsFinalState = !placePredicates.Any(x =>
                             x.ProductionPlace == kitchenItem.Kitchen.Id &&
                             x.ShowStatus == predicate.BumpToStatus);
                     }
@@ -1630,17 +1630,17 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 result.IsCookingStarted = kitchenItem.IsCookingStarted;
                 result.Course = MapCourse(kitchenItem.Course, productKey);
 
-                var kitchenStatus2 = kitchenItem.ProcessingStatus;
-                result.CookingStatus = kitchenStatus2.MapToWebKitchenStatus(kitchenItem.EstimatedCookingBeginTime.HasValue);
+                var processingStatus = kitchenItem.ProcessingStatus;
+                result.CookingStatus = processingStatus.MapToWebKitchenStatus(kitchenItem.EstimatedCookingBeginTime.HasValue);
 
-                var cookingPlaces = screen?.MainItemPredicates
+                var placePredicates = screen?.MainItemPredicates
                     ?.Where(x => x.ProductionPlace == kitchenItem.Kitchen?.Id)
                     .ToList();
 
-                if (cookingPlaces != null && cookingPlaces.Any())
+                if (placePredicates != null && placePredicates.Any())
                 {
-                    var KDSOrderKitchenStatus = kitchenStatus2.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
-                    var predicate = cookingPlaces.FirstOrDefault(x => (int)x.ShowStatus == KDSOrderKitchenStatus);
+                    var webStatus = processingStatus.MapToWebKitchenStatusInt(kitchenItem.EstimatedCookingBeginTime.HasValue);
+                    var predicate = placePredicates.FirstOrDefault(x => (int)x.ShowStatus == webStatus);
 
                     if (predicate != null)
                     {
@@ -1649,7 +1649,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                             ? MapBumpTargetKdsStatus(result.BumpToProcessingStatus.Value, packedStatusOnCookingEnabled)
                             : (KDSItemKitchenStatus?)null;
                         result.IsReadOnly = !predicate.BumpToStatus.HasValue;
-                        result.IsFinalState = !cookingPlaces.Any(x =>
+                        result.IsFinalState = !placePredicates.Any(x =>
                             x.ProductionPlace == kitchenItem.Kitchen?.Id &&
                             x.ShowStatus == predicate.BumpToStatus);
                     }
@@ -1694,15 +1694,15 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
             // Per-portion amount, used only when no display string is supplied. Example: amount 4
             // on parent 2 gives 2, and 4 again when split.
-            var modifierPrice = orderItemModifier.Amount;
+            var perPortionAmount = orderItemModifier.Amount;
             if (!amountIndependentOfParentAmount)
             {
                 if (parentAmount > 1)
                 {
-                    modifierPrice = orderItemModifier.Amount / parentAmount;
+                    perPortionAmount = orderItemModifier.Amount / parentAmount;
                 }
             }
-            if (isSplitted) modifierPrice *= 2;
+            if (isSplitted) perPortionAmount *= 2;
 
             var modifierKey = string.IsNullOrWhiteSpace(orderItemModifier.Product.KitchenName)
                 ? orderItemModifier.Product.Name?.Trim()
@@ -1713,7 +1713,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 modifierKey ?? "Unknown",
                 KDSItemKitchenStatus.Unknown,
                 orderItemModifier.Id.ToString(),
-                amountDisplayString ?? FormatAbsoluteModifierAmount(modifierPrice, amountIndependentOfParentAmount),
+                amountDisplayString ?? FormatAbsoluteModifierAmount(perPortionAmount, amountIndependentOfParentAmount),
                 null,
                 false)
             {
@@ -1780,21 +1780,21 @@ namespace Brarovo.Front.Api.WebKDS.Services
             // follow the dish.
             if (isSeparateModifier && modifierKitchenItem != null && screen != null)
             {
-                var cookingPlaces = screen.MainItemPredicates
+                var placePredicates = screen.MainItemPredicates
                     ?.Where(x => x.ProductionPlace == modifierKitchenItem.Kitchen?.Id)
                     .ToList();
 
-                if (cookingPlaces != null && cookingPlaces.Any())
+                if (placePredicates != null && placePredicates.Any())
                 {
                     var kitchenStatus = modifierKitchenItem.ProcessingStatus;
                     var estimated = modifierKitchenItem.EstimatedCookingBeginTime.HasValue;
                     var kdsStatus = kitchenStatus.MapToWebKitchenStatusInt(estimated);
-                    var predicate = cookingPlaces.FirstOrDefault(x => (int)x.ShowStatus == kdsStatus);
+                    var predicate = placePredicates.FirstOrDefault(x => (int)x.ShowStatus == kdsStatus);
 
                     if (predicate != null)
                     {
                         modifierItem.IsReadOnly = !predicate.BumpToStatus.HasValue;
-                        modifierItem.IsFinalState = !cookingPlaces.Any(x =>
+                        modifierItem.IsFinalState = !placePredicates.Any(x =>
                             x.ProductionPlace == modifierKitchenItem.Kitchen.Id &&
                             x.ShowStatus == predicate.BumpToStatus);
                     }
