@@ -124,16 +124,16 @@ namespace Brarovo.Front.Api.WebKDS.Services
 		private WebKDSScreen BuildScreenResult(KdsScreenDto screen, List<KitchenOrder> orders, ulong version = 0UL, KitchenIndicatorsDto indicators = null)
 		{
 			// A null list is rendered as an empty screen.
-			List<KitchenOrder> orders2 = orders ?? new List<KitchenOrder>();
+			List<KitchenOrder> shownOrders = orders ?? new List<KitchenOrder>();
 			// Called on every build, so the visible set always matches the orders just rendered.
 			// WasVisibleOnScreen reads it on the next pass.
-			RememberScreenOrders(screen.Code, orders2);
+			RememberScreenOrders(screen.Code, shownOrders);
 			List<KitchenDishReference> dishes;
 			try
 			{
 				// If the dishes build fails, the orders are still published and only the dishes
 				// list is empty.
-				dishes = _dishesViewBuilder.Build(screen, orders2);
+				dishes = _dishesViewBuilder.Build(screen, shownOrders);
 			}
 			catch (Exception ex)
 			{
@@ -144,7 +144,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
 			return new WebKDSScreen
 			{
-				Orders = orders2,
+				Orders = shownOrders,
 				Dishes = dishes,
 				Version = version,
 				Indicators = indicators
@@ -249,7 +249,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 					}
 
 					var screenOrders = kitchenOrders
-						.Where(kitchenOder => screenSkipOrders.All(x => x.OrderId != kitchenOder.Id))
+						.Where(kitchenOrder => screenSkipOrders.All(x => x.OrderId != kitchenOrder.Id))
 						.Select(kitchenOrder =>
 						{
 							// Capture cached order BEFORE CreateKitchenOrder modifies Items in-place
@@ -599,8 +599,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
 						{
 							// Removing a shown order always changes visible content, so the
 							// version is raised without a comparison.
-							var noOrders = BuildScreenResult(screen, screenOrders, cachedScreen.Version + 1, cachedScreen.Indicators);
-							CachedOrders.AddOrUpdate(screen.Code, noOrders);
+							var screenWithoutOrder = BuildScreenResult(screen, screenOrders, cachedScreen.Version + 1, cachedScreen.Indicators);
+							CachedOrders.AddOrUpdate(screen.Code, screenWithoutOrder);
 							screenUpdated.Add(screen.Code);
 							PluginContext.Log.Info($"Order {changedKitchenOrderId} removed from screen {screen.Code}");
 						}
