@@ -45,8 +45,8 @@ namespace Brarovo.Front.Api.WebKDS.Settings
                 {
                     // Any JSON parse failure or empty content sends the file down the recreate
                     // path, replacing user settings with defaults.
-                    var controbutionSource = JsonConvert.DeserializeObject<AppSettingsRoot>(System.IO.File.ReadAllText(appSettingsPath));
-                    if (controbutionSource == null)
+                    var parsedSettings = JsonConvert.DeserializeObject<AppSettingsRoot>(System.IO.File.ReadAllText(appSettingsPath));
+                    if (parsedSettings == null)
                     {
                         // DeserializeObject returns null for empty or whitespace content, which
                         // counts as corrupt here.

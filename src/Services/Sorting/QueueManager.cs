@@ -8,9 +8,9 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
         /// <summary>
         /// Returns the already sorted list unchanged; screenCode and comparator are not used.
         /// </summary>
-        public List<KitchenOrder> Enqueue(string screenCode, List<KitchenOrder> l3Sorted, IOrderComparator comparator)
+        public List<KitchenOrder> Enqueue(string screenCode, List<KitchenOrder> sortedOrders, IOrderComparator comparator)
         {
-            return l3Sorted;
+            return sortedOrders;
         }
 
         public List<KitchenOrder> ReplaceWithPreSorted(string screenCode, List<KitchenOrder> sortedOrders)
