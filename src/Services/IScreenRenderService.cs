@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
     public interface IScreenRenderService
     {
         /// <summary>
-        /// Projects an order for a specific screen (Plan B).
+        /// Projects an order for a specific screen.
         /// Calculates display metrics: CookingTime, OrderDelay, KitchenText status, Effective status.
         /// </summary>
         KitchenOrder ProjectOrderForScreen(KitchenOrder sourceOrder, KdsScreenDto screen);

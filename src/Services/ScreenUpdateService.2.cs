@@ -615,7 +615,6 @@ public class ScreenUpdateService : IScreenUpdateService
 
   /// <summary>
   /// Убирает bump-запись для заказа, если в нём появились новые активные блюда
-  /// R_KDSDISPLAY-3987
   /// </summary>
   /// <param name="kitchenOrder"></param>
   /// <param name="screenCode"></param>
@@ -712,7 +711,6 @@ public class ScreenUpdateService : IScreenUpdateService
 
       // Currently unsolved issue of unassigning seperate items/modifiers from backoffice.
       // Ignore them so they can continue to be displayed
-      // R_KDSDISPLAY-4055
       if (item.IsSeparate 
           && (item.Modifiers?.Any(m => m is { IsSeparate: true, Deleted: false }) == true
               || item.UnfilteredSeparateModifiers?
