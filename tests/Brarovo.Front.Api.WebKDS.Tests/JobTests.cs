@@ -57,7 +57,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job01_StartServesHttpAndHttpsWithTheLoadedConfiguration()
+        public async Task StartServesHttpAndHttpsWithTheLoadedConfiguration()
         {
             Assert.Equal(HttpStatusCode.OK, (await _plugin.Http.GetAsync("api/terminal/info")).StatusCode);
             var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
@@ -69,7 +69,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job02_APushedConfigurationIsSavedAppliedAndToldToScreens()
+        public async Task APushedConfigurationIsSavedAppliedAndToldToScreens()
         {
             var events = new ConcurrentQueue<string>();
             var hub = await Connect(events);
@@ -85,7 +85,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public void Job03_RequestSettingsButtonFetchesNowAndSaysWhatCameOfIt()
+        public void RequestSettingsButtonFetchesNowAndSaysWhatCameOfIt()
         {
             _plugin.Cloud.SetConfiguration(NextConfiguration(c => { }));
             var button = _plugin.Host.GetPluginsMenu().Single(b => b.Caption == PluginLocalResources.RequestSettingsButtonCaption);
@@ -99,7 +99,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public void Job04_ResetAssemblyChartCacheButtonConfirmsInAPopup()
+        public void ResetAssemblyChartCacheButtonConfirmsInAPopup()
         {
             var button = _plugin.Host.GetPluginsMenu().Single(b => b.Caption == PluginLocalResources.ResetAssemblyChartCacheButtonCaption);
 
@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public void Job05_QrCodeFlowOffersThisMachinesAddressesOnTheServedPorts()
+        public void QrCodeFlowOffersThisMachinesAddressesOnTheServedPorts()
         {
             Assert.Contains(_plugin.Host.GetPluginsMenu(), b => b.Caption == PluginLocalResources.QrMenuButtonCaption);
             var certificates = WebKDSPlugin.CertificateManagerInstance;
@@ -120,7 +120,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job06_HubAnswersSubscribeAndPushesScreenChanges()
+        public async Task HubAnswersSubscribeAndPushesScreenChanges()
         {
             var events = new ConcurrentQueue<string>();
             var hub = await Connect(events);
@@ -134,7 +134,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job07_ScreenSettingsMergeTheScreenWithItsRole()
+        public async Task ScreenSettingsMergeTheScreenWithItsRole()
         {
             var settings = await _plugin.GetJson("api/screen-settings/HOT");
 
@@ -145,7 +145,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job08_ToggleActiveSwitchesTheScreenAndTellsScreens()
+        public async Task ToggleActiveSwitchesTheScreenAndTellsScreens()
         {
             var events = new ConcurrentQueue<string>();
             var hub = await Connect(events);
@@ -173,7 +173,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job09_TerminalInfoTellsVersionAndCulture()
+        public async Task TerminalInfoTellsVersionAndCulture()
         {
             var info = await _plugin.GetJson("api/terminal/info");
 
@@ -182,7 +182,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job10_AssemblyChartsAreBehindTheRecipesLicence()
+        public async Task AssemblyChartsAreBehindTheRecipesLicence()
         {
             _plugin.AddOrder("order1.json");
             var (orderId, itemId) = await HotBorscht();
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job11_HostOrdersBecomeEachScreensOrderList()
+        public async Task HostOrdersBecomeEachScreensOrderList()
         {
             _plugin.AddOrder("order1.json");
 
@@ -214,7 +214,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job12_BumpsMoveDishesOrdersAndCoursesInTheHost()
+        public async Task BumpsMoveDishesOrdersAndCoursesInTheHost()
         {
             var kitchenOrder = _plugin.NewOrder(12, o => o["items"][0]["modifiers"][0]["isSeparate"] = true);
             var (orderId, itemId) = await HotBorscht(12);
@@ -234,7 +234,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job12_ABlockedBumpTellsWhy()
+        public async Task ABlockedBumpTellsWhy()
         {
             _plugin.AddOrder("order2.json");
             var bar = await _plugin.WaitForScreen("BAR", s => PluginFixture.Order(s, 2) != null);
@@ -248,7 +248,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job13_UndoSetsTheDishBack()
+        public async Task UndoSetsTheDishBack()
         {
             var kitchenOrder = _plugin.NewOrder(13);
             var (orderId, itemId) = await HotBorscht(13);
@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job14_ASignedInCooksCredentialsGoWithTheBumps()
+        public async Task ASignedInCooksCredentialsGoWithTheBumps()
         {
             var kitchenOrder = _plugin.NewOrder(14);
             var (orderId, itemId) = await HotBorscht(14);
@@ -283,7 +283,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job15_PersonalShiftOpensAndClosesInTheHost()
+        public async Task PersonalShiftOpensAndClosesInTheHost()
         {
             var opened = JObject.Parse(await (await _plugin.Post("api/personal-shift/open", new { pin = "1111" })).Content.ReadAsStringAsync());
             Assert.True((bool)opened["isSessionOpen"]);
@@ -294,7 +294,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job16_ClientLogIsWrittenBesideTheHostLogs()
+        public async Task ClientLogIsWrittenBesideTheHostLogs()
         {
             var marker = Guid.NewGuid().ToString("N");
 
@@ -309,7 +309,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job17_CertificateStatusAndPublicExport()
+        public async Task CertificateStatusAndPublicExport()
         {
             var status = await _plugin.GetJson("api/certificate/status");
             var export = await _plugin.Http.GetAsync("api/certificate/export");
@@ -321,7 +321,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job18_MexAnswersNameAndVersion()
+        public async Task MexAnswersNameAndVersion()
         {
             var mex = await _plugin.GetJson("api");
 
@@ -329,7 +329,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job19_StaticFilesIndexFallbackAndApi404()
+        public async Task StaticFilesIndexFallbackAndApi404()
         {
             var page = await _plugin.Http.GetStringAsync("some/screen/route");
 
@@ -339,7 +339,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job20_HostNotificationsRefreshTheScreens()
+        public async Task HostNotificationsRefreshTheScreens()
         {
             _plugin.AddOrder("order2.json");
             await _plugin.WaitForScreen("BAR", s => PluginFixture.Order(s, 2)?["isPaid"]?.Value<bool>() == false);
@@ -363,7 +363,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public async Task Job21_TimersKeepIndicatorsAndStorage()
+        public async Task TimersKeepIndicatorsAndStorage()
         {
             _plugin.Cloud.Push(NextConfiguration(c => ((JArray)c["roles"][0]["properties"]).Add(new JObject { ["code"] = "showCookIndicators", ["value"] = true })));
             var kitchenOrder = _plugin.NewOrder(21);
@@ -381,7 +381,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
         }
 
         [Fact]
-        public void Job23_AnUnhandledExceptionShowsTheHostErrorMessage()
+        public void AnUnhandledExceptionShowsTheHostErrorMessage()
         {
             typeof(WebKDSPlugin).GetMethod("CurrentDomain_UnhandledException", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                 .Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new Exception(), false) });

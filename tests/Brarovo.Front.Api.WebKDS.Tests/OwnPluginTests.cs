@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.WebKDS.Tests
     public class OwnPluginTests
     {
         [Fact]
-        public async Task Job01_DisposeStopsTheWebHost_Job22_OldJsonBumpFilesAreImportedAtStart()
+        public async Task DisposeStopsTheWebHostAndOldJsonBumpFilesAreImportedAtStart()
         {
             var orderId = Guid.NewGuid();
             var plugin = new PluginFixture(p => File.WriteAllText(Path.Combine(p.DataDir, "orders.json"),
