@@ -161,10 +161,9 @@ namespace Brarovo.Front.Api.WebKDS
                    {
                        // ----- HTTP listener (always) -----
                        var httpUri = new Uri(serviceAddress.Replace("*", "localhost").Replace("+", "localhost"));
-                       var httpPort = httpUri.Port;
                        // Binds on all interfaces. Only the port of ServiceAddress is used, not its
                        // host.
-                       options.ListenAnyIP(httpPort);
+                       options.ListenAnyIP(httpUri.Port);
 
                        // ----- HTTPS listener (additive, when enabled) -----
                        if (httpsEnabled && !string.IsNullOrWhiteSpace(httpsServiceAddress))

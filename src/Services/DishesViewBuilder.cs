@@ -279,9 +279,8 @@ namespace Brarovo.Front.Api.WebKDS.Services
 
         private static DateTime GetOrderOpenTime(KitchenOrder order)
         {
-            DateTime? openTime = order.SortOrderOpenTime;
             // Orders without an open time sort after orders that have one.
-            return openTime ?? DateTime.MaxValue;
+            return order.SortOrderOpenTime ?? DateTime.MaxValue;
         }
 
         private sealed class DishEntry

@@ -155,8 +155,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
             if (deletedItems.Count == 0 || deletedItems.Count != order.Items.Length)
                 return;
 
-            var allDeletedWithWriteOff = deletedItems.All(i => i.WithWriteOff);
-            order.WithWriteOff = allDeletedWithWriteOff;
+            order.WithWriteOff = deletedItems.All(i => i.WithWriteOff);
         }
 
         /// <summary>

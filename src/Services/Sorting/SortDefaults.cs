@@ -70,7 +70,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
 
                 // The token is converted to text, so a non-string value such as a number is
                 // compared as its text and ends up as asc with a warning.
-                string raw = ((object)token).ToString();
+                string raw = token.ToString();
                 if (string.Equals(raw, "desc", StringComparison.OrdinalIgnoreCase))
                 {
                     return SortDirection.Desc;

@@ -44,11 +44,9 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
                 case "byordernumber":
                     // Only the direction matters for these modes, so one of two prebuilt instances
                     // is returned instead of allocating.
-                    var dir1 = SortDefaults.ParseDirection(sortOrderParams);
-                    return dir1 == SortDirection.Desc ? _byOrderNumberDesc : _byOrderNumber;
+                    return SortDefaults.ParseDirection(sortOrderParams) == SortDirection.Desc ? _byOrderNumberDesc : _byOrderNumber;
                 case "byfirstprinttime":
-                    var dir2 = SortDefaults.ParseDirection(sortOrderParams);
-                    return dir2 == SortDirection.Desc ? _byFirstPrintTimeDesc : _byFirstPrintTime;
+                    return SortDefaults.ParseDirection(sortOrderParams) == SortDirection.Desc ? _byFirstPrintTimeDesc : _byFirstPrintTime;
                 case "bystatustime":
                     // A new instance on every call, since each call can carry a different status
                     // order.
