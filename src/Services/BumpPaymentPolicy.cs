@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
         {
             // Allows a one-cent tolerance: with ResultSum 100.00, a payment of 99.99 counts as
             // paid and 99.98 does not.
-            return order == null ? (bool?)null : order.ProcessedPaymentsSum >= order.ResultSum - 0.01M;
+            return order == null ? (bool?)null : order.ProcessedPaymentsSum >= order.ResultSum - OrderPaymentConstants.PaidAmountTolerance;
         }
 
         public static void Apply(KitchenOrder order, KdsScreenDto screen)

@@ -136,7 +136,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
             }
 
             // 3 - Items of course 0 first.
-            result = (y.OwnerItem.Course == 0 ? 1 : 0).CompareTo(x.OwnerItem.Course == 0 ? 1 : 0);
+            result = (y.OwnerItem.Course == KitchenOrderItem.VipCourse ? 1 : 0).CompareTo(x.OwnerItem.Course == KitchenOrderItem.VipCourse ? 1 : 0);
             if (result != 0)
             {
                 return result;

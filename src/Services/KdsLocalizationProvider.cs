@@ -77,7 +77,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
             // Keys run "0" to "20"; "0" is VIP. With the fallback format, i = 3 gives "Курс 3".
             for (int i = 0; i <= MaxCourse; i++)
             {
-                names[i.ToString()] = i == 0 ? vip : string.Format(format, i);
+                names[i.ToString()] = i == Models.KitchenOrderItem.VipCourse ? vip : string.Format(format, i);
             }
 
             if (courseCustomNames != null)

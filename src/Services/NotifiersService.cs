@@ -689,7 +689,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 Append(sb, "result", order.ResultSum);
                 // A payment 0.01 short still counts as paid. Example: ResultSum 100.00 with 99.99
                 // processed gives true; 99.98 gives false.
-                Append(sb, "isPaid", order.ProcessedPaymentsSum >= order.ResultSum - 0.01m);
+                Append(sb, "isPaid", order.ProcessedPaymentsSum >= order.ResultSum - OrderPaymentConstants.PaidAmountTolerance);
                 Append(sb, "external", order.ExternalNumber);
                 Append(sb, "tab", order.TabName);
                 Append(sb, "comment", order.Comment);

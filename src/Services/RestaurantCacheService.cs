@@ -181,7 +181,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
                 // Defaults for keys "0" to "20": key "0" is "VIP", key "5" is "Курс 5"; custom
                 // names override these and can add keys beyond 20.
                 for (int i = 0; i <= 20; i++)
-                    courseNames[i.ToString()] = i == 0 ? "VIP" : $"Курс {i}";
+                    courseNames[i.ToString()] = i == Models.KitchenOrderItem.VipCourse ? "VIP" : $"Курс {i}";
                 if (restaurant.CourseCustomNames != null)
                     foreach (var kv in restaurant.CourseCustomNames)
                         courseNames[kv.Key.ToString()] = kv.Value;

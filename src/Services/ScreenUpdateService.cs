@@ -1561,7 +1561,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 					&& order.Items.Any(item => item != null
 						&& !item.Deleted
 						&& !item.IsSeparate
-						&& item.Course == 0);
+						&& item.Course == KitchenOrderItem.VipCourse);
 			}
 		}
 
