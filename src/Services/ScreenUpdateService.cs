@@ -645,7 +645,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 								// Static mode: binary search insert index
 								var role = ResolveRoleDisplay(screen, kdsSetting);
 								var mode = role != null && !string.IsNullOrWhiteSpace(role.SortOrderMode)
-									&& !string.Equals(role.SortOrderMode, "noSort", StringComparison.OrdinalIgnoreCase);
+									&& !string.Equals(role.SortOrderMode, SortDefaults.NoSort, StringComparison.OrdinalIgnoreCase);
 								// True when the role names a real sort mode. Otherwise the old
 								// index is reused, but only while it is still within range, since
 								// finalizing may have shortened the list; else the order goes
@@ -1343,7 +1343,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 			var role = ResolveRoleDisplay(screen, kdsSetting);
 			// noSort / empty mode = no sorting; return the orders as-is.
 			if (role == null || string.IsNullOrWhiteSpace(role.SortOrderMode)
-				|| string.Equals(role.SortOrderMode, "noSort", StringComparison.OrdinalIgnoreCase))
+				|| string.Equals(role.SortOrderMode, SortDefaults.NoSort, StringComparison.OrdinalIgnoreCase))
 			{
 				return orders;
 			}
@@ -1383,7 +1383,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 			}
 
 			// Print times are computed only for this mode, and only just before the static sort.
-			if (string.Equals(mode, "byFirstPrintTime", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(mode, SortDefaults.ByFirstPrintTime, StringComparison.OrdinalIgnoreCase))
 			{
 				try { ComputeMinPrintTimeForScreen(orders, screen); }
 				catch (Exception ex)
@@ -1443,7 +1443,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 			// noSort / empty mode = no re-sorting; append as-is.
 			var role = ResolveRoleDisplay(screen, kdsSetting);
 			if (role == null || string.IsNullOrWhiteSpace(role.SortOrderMode)
-				|| string.Equals(role.SortOrderMode, "noSort", StringComparison.OrdinalIgnoreCase)
+				|| string.Equals(role.SortOrderMode, SortDefaults.NoSort, StringComparison.OrdinalIgnoreCase)
 				|| newOrder == null)
 			{
 				// A null list gives index 0, which is the same as appending to an empty list.
@@ -1462,7 +1462,7 @@ namespace Brarovo.Front.Api.WebKDS.Services
 			// Only the new order's flags are set here. Orders already in the list keep the values
 			// they carry.
 			ComputeHasVipCourseForScreen(new[] { newOrder });
-			if (string.Equals(mode, "byFirstPrintTime", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(mode, SortDefaults.ByFirstPrintTime, StringComparison.OrdinalIgnoreCase))
 			{
 				try { ComputeMinPrintTimeForScreen(new List<KitchenOrder> { newOrder }, screen); }
 				catch (Exception ex)

@@ -74,7 +74,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
             PluginContext.Log.Info($"[SortingEngine] Initialized with {_comparators.Count} comparators: {string.Join(", ", _comparators.Keys)}");
 
             // Prefer the registered noSort so that a custom one in the collection is honoured.
-            if (!_comparators.TryGetValue("noSort", out var resolved))
+            if (!_comparators.TryGetValue(SortDefaults.NoSort, out var resolved))
                 resolved = new NoSortComparator();
             _noSortFallback = resolved;
         }
@@ -135,7 +135,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
                 // The factory returns noSort for codes it does not know, so a noSort result means
                 // not found and falls through to the warning.
                 var fromFactory = _comparatorFactory.Create(modeCode, "{}");
-                if (fromFactory != null && fromFactory.ModeCode != "noSort")
+                if (fromFactory != null && fromFactory.ModeCode != SortDefaults.NoSort)
                     return fromFactory;
             }
 
@@ -231,7 +231,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting
             if (sortedOrders == null || sortedOrders.Count == 0 || newOrder == null)
                 return 0;
             // noSort and a null comparator append at the end, keeping arrival order.
-            if (comparator == null || comparator.ModeCode == "noSort")
+            if (comparator == null || comparator.ModeCode == SortDefaults.NoSort)
                 return sortedOrders.Count;
 
             // Binary search for insertion point (O(log n))

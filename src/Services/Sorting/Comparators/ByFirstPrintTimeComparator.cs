@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
             _direction = direction;
         }
 
-        public string ModeCode => "byFirstPrintTime";
+        public string ModeCode => SortDefaults.ByFirstPrintTime;
         public string ModeName => "By print time";
         public SortDirection? DefaultDirection => SortDirection.Asc;
         public bool SupportsDynamicReorder => false;

@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
             _direction = direction;
         }
 
-        public string ModeCode => "byOrderNumber";
+        public string ModeCode => SortDefaults.ByOrderNumber;
         public string ModeName => "By order number";
         public SortDirection? DefaultDirection => SortDirection.Asc;
         public bool SupportsDynamicReorder => false;

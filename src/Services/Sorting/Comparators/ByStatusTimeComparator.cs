@@ -59,7 +59,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
             _direction = SortDefaults.ParseDirection(sortOrderParams);
         }
 
-        public string ModeCode => "byStatusTime";
+        public string ModeCode => SortDefaults.ByStatusTime;
         public string ModeName => "By dish status time";
         public SortDirection? DefaultDirection => SortDirection.Asc;
         public bool SupportsDynamicReorder => true;

@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.WebKDS.Services.Sorting.Comparators
         /// Returning zero for every pair only keeps the incoming order if the caller uses a stable
         /// sort.
         /// </summary>
-        public string ModeCode => "noSort";
+        public string ModeCode => SortDefaults.NoSort;
         public string ModeName => "No sorting";
         public SortDirection? DefaultDirection => null;
         public bool SupportsDynamicReorder => false;
