@@ -92,8 +92,8 @@ namespace Brarovo.Front.Api.WebKDS.Converters
         }
 
         /// <summary>
-        /// Empty or null input gives New; text that fails to parse goes through the legacy names
-        /// below and is otherwise rejected with a serialization error.
+        /// Empty or null input gives New; text that fails to parse goes through the names below,
+        /// V9Preview7 names among them, and is otherwise rejected with a serialization error.
         /// </summary>
         public KitchenOrderProcessingStatus ParseProcessingStatus(string value)
         {
@@ -120,6 +120,19 @@ namespace Brarovo.Front.Api.WebKDS.Converters
                     return KitchenOrderProcessingStatus.CookingCompleted;
                 case "PACKED":
                     return KitchenOrderProcessingStatus.Packed;
+                // V9Preview7 names, read as the V9Preview6 status with the same display status.
+                case "IDLE":
+                    return KitchenOrderProcessingStatus.New;
+                case "PROCESSING1":
+                case "PROCESSING2":
+                case "PROCESSING3":
+                    return KitchenOrderProcessingStatus.CookingStarted;
+                case "PROCESSING4":
+                    return KitchenOrderProcessingStatus.CookingCompleted;
+                case "PROCESSED":
+                    return KitchenOrderProcessingStatus.Packed;
+                case "RECEIVED":
+                    return KitchenOrderProcessingStatus.Served;
                 default:
                     throw new JsonSerializationException($"Unknown KitchenOrderProcessingStatus value: '{value}'. Expected a valid V9Preview6 status name or V9Preview7 legacy name.");
             }
